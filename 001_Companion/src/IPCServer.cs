@@ -17,9 +17,9 @@ public class IPCServer : Runnable
     internal IPCServer()
     {
         m_factory = new Factory();
-        _ = m_factory.RegisterImplementation<IIPCServer, NamedPipeServer>(_ => OperatingSystem.IsWindows());
+        m_factory.RegisterImplementation<IIPCServer, NamedPipeServer>(_ => OperatingSystem.IsWindows());
 
-        m_ipcServer = new PipeServer(m_factory, "companion-worker", 10);
+        m_ipcServer = new PipeServer(m_factory, "companion-worker", 10, true);
         m_APIHandler = new Dictionary<string, Action<Guid, object?>>
         {
             { "status", HandleGetStatus },
@@ -61,7 +61,7 @@ public class IPCServer : Runnable
     internal new Result Start()
     {
         Result result = m_ipcServer.Start();
-        if (result.Ok()) _ = base.Run();
+        if (result.Ok()) base.Run();
         return result;
     }
 
@@ -104,7 +104,7 @@ public class IPCServer : Runnable
                             SerialNumber = deserializedAsPairing.Value!.SerialNumber,
                             Model = deserializedAsPairing.Value!.Model
                         };
-                        _ = tokenFile.Write(token.Serialize());
+                        tokenFile.Write(token.Serialize());
                         err = await Worker.Instance.InstantiateSubService(token);
                         if (err.Err())
                         {
@@ -149,7 +149,7 @@ public class IPCServer : Runnable
         }
 
         Logger.ERR($"Unexpected WebAPI incoming call [{key}]: will be completely ignored");
-        _ = m_ipcServer.SendPayload(ID, SharedErrors.Error.BadParameters().Serialize());
+        m_ipcServer.SendPayload(ID, SharedErrors.Error.BadParameters().Serialize());
     }
 
     private void HandleGetStatus(Guid ID, object? content)
@@ -168,7 +168,7 @@ public class IPCServer : Runnable
                 Id = k.Value.GetSerial()
             });
 
-        _ = m_ipcServer.SendPayload(ID, response.Serialize());
+        m_ipcServer.SendPayload(ID, response.Serialize());
     }
 
     private void HandleDumpLogfiles(Guid ID, object? content)
@@ -201,7 +201,7 @@ public class IPCServer : Runnable
                         if (logfile.Exists())
                         {
                             destFile = new File(folderPath + "/" + logfile.Basename().UnpackOr(olderDate + "_service.log"));
-                            _ = logfile.Copy(destFile);
+                            logfile.Copy(destFile);
                         }
                     }
 
@@ -218,6 +218,6 @@ public class IPCServer : Runnable
             Logger.ERR($"Bad parameter given to the 'dump logfile' service call: [{content}] of type [null]");
         }
 
-        _ = m_ipcServer.SendPayload(ID, error.Serialize());
+        m_ipcServer.SendPayload(ID, error.Serialize());
     }
 }

@@ -17,7 +17,7 @@ public sealed class Worker : Service, IDisposable
     {
         m_instance = this;
         m_workingFolder = new Folder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CalmeZo"));
-        _ = m_workingFolder.Create();
+        m_workingFolder.Create();
         Folder pd = new(Folder.PROGRAM_DATA.Path + "/Zaldalor-Masslynx/");
         if (pd.Create().Ok())
         {
@@ -102,7 +102,7 @@ public sealed class Worker : Service, IDisposable
         List<File> authenticationToken = [];
 
         Folder tokenFolder = new(WorkingFolder.Path + "/tokens");
-        _ = tokenFolder.Create();
+        tokenFolder.Create();
         if (tokenFolder.GetFiles("*.xml").TryUnpack(ref authenticationToken, out result))
         {
             // Instantiate a client for each token found

@@ -19,15 +19,12 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using Companion.Migration;
 using Companion.SharedErrors;
 using Companion.SharedPayloads;
-using Companion.Time;
 using Companion.UI;
 using Companion.UI.Component;
 using Harmony.Grounds;
 using Harmony.Grounds.OS;
-using Harmony.Grounds.Range;
 using Harmony.Network;
 
 namespace Companion;

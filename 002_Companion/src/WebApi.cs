@@ -283,7 +283,7 @@ namespace Companion
                     }
                 }
 
-                _ = Task.Run(() => { _ = m_webAPI.StartAsync(m_cancellationToken.Token); });
+                Task.Run(() => { m_webAPI.StartAsync(m_cancellationToken.Token); });
             }
         }
 

@@ -15,6 +15,8 @@ using Harmony.Grounds.Tools;
 using Harmony.Grounds.FileSystem;
 using Harmony.Grounds.OS;
 using Harmony.Grounds;
+using Error = Harmony.Grounds.Error;
+using Timer = Harmony.Grounds.Timer;
 using System.Globalization;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
@@ -236,7 +238,7 @@ namespace Companion.MassLynx
 
                     // When the setting is absent or unreadable, MS values are not read, and the MS
                     // readiness takes no part in the error decision.
-                    bool msStatusCheck = Application.Configuration.GetValue<bool>("Configuration:MSStatusCheck").UnpackOr(false);
+                    bool msStatusCheck = Harmony.Application.Configuration.GetValue<bool>("Configuration:MSStatusCheck").UnpackOr(false);
 
                     if (result.Ok())
                     {
@@ -347,7 +349,7 @@ namespace Companion.MassLynx
                     File masslynxSettingsFile = new(parameters["MasslynxFolder"] + "\\Masslynx.ini");
                     IniFile masslynxSettings = new(masslynxSettingsFile);
 
-                    if ((result = masslynxSettings.Parse()).Ok())
+                    if ((result = masslynxSettings.Parse(false, true)).Ok())
                     {
                         string freqValue = string.Empty;
                         if (masslynxSettings.GetValue<string>("GlobalEntry", "UpdateStatus").TryUnpack(ref freqValue, ref result))
@@ -660,7 +662,7 @@ namespace Companion.MassLynx
         public Result<(Folder, Folder)> GetAutolynxResultFolders()
         {
             Result<(Folder, Folder)> result = Error.AAERROR_NOT_INITIALIZED;
-            Result discard = new();
+            Result discard = Error.AAOK;
             if (m_autolynxSettings != null)
             {
                 Dictionary<string, string> parameters = [];
@@ -690,7 +692,7 @@ namespace Companion.MassLynx
         /// </summary>
         public Result<MasslynxResults> GetResultsHistory(int startID, int numberOfElements)
         {
-            Result<MasslynxResults> result = new();
+            Result<MasslynxResults> result = Error.AAERROR_NOT_INITIALIZED;
             List<AnalysisHistory> history = [];
 
             if (m_history.GetArray<AnalysisHistory>("Acquisition:History").TryUnpack(ref history, ref result))

@@ -129,7 +129,7 @@ namespace Companion.MassLynx
         {
 
             TryOpenRegistryKey();
-            Result<bool> result = m_autolynxSettings.Read<string>("StatusFile").Match(
+            Result<bool> result = m_autolynxSettings.Read<string>("StatusFile").Match<Result<bool>>(
                 token =>
                 {
                     File statusFile = new(token);

@@ -118,6 +118,6 @@ public sealed class Exchanger : IDisposable
     {
         // The unbind task is discarded, so Dispose returns before it completes and any failure
         // goes unobserved.
-        _ = m_channel.QueueUnbindAsync(m_queueName, m_exchange, m_routingKey);
+        m_channel.QueueUnbindAsync(m_queueName, m_exchange, m_routingKey);
     }
 }

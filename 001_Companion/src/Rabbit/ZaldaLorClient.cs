@@ -5,11 +5,9 @@ using Harmony.Grounds;
 using Harmony.Network;
 using Harmony.Grounds.FileSystem;
 using Harmony.Grounds.Tools;
-using Harmony.Grounds.Services;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 using Companion.ZaldaLor.Payloads;
-using Companion.Interfaces;
 
 namespace Companion.Rabbit
 {
@@ -116,22 +114,21 @@ namespace Companion.Rabbit
             Result result = Error.AAOK;
 
             ConnectionFactory factory = new();
-            factory.HostName = token.ZaldaLorIp;
-            factory.Port = token.ZaldaLorPort;
+            factory.HostName = token.Host;
+            factory.Port = token.Port;
             factory.UserName = token.LabDeviceId == null ? $"server"  : $"device_{token.LabId}_{token.LabDeviceId}";
             factory.Password = token.LabDeviceId == null ? token.Token : "DEVICE";
-            factory.VirtualHost = Configuration.Get<string>("Configuration:ZaldaLor:VirtualHost")
-                .AndThen<string>((value) => { return value; })
-                .OrElse<string>((error) => 
+            factory.VirtualHost = Configuration.GetValue<string>("Configuration:ZaldaLor:VirtualHost")
+                .Match<string>((value) => { return value; },
+                (error) => 
                      { 
                         Logger.ERR($"Failure while retrieving the default VHost of ZaldaLor, the procedure returned the following result: {error}"); 
                         return "devices";
                     }
             );
-            factory.UseSsl = true;
+            factory.Ssl.Enabled = true;
             factory.Ssl.Version = System.Security.Authentication.SslProtocols.Tls13;
-            factory.Ssl.ServerName = token.ZaldaLorHost;
-            factory.Ssl.CertPath = token.ZaldaLorCert;
+            factory.Ssl.ServerName = token.Host;
 
             m_connection = await factory.CreateConnectionAsync();
             if (m_connection != null && m_connection.IsOpen)
@@ -139,7 +136,7 @@ namespace Companion.Rabbit
                 m_channel = await m_connection.CreateChannelAsync();
                 if (m_channel != null && m_channel.IsOpen)
                 {
-                    Logger.INF($"Client successfully pipepline connection to [{token.ZaldaLorIp}:{token.ZaldaLorPort}]");
+                    Logger.INF($"Client successfully pipepline connection to [{token.Host}:{token.Port}]");
                 }
                 else
                 {

@@ -142,7 +142,7 @@ public class Client : SubService, IDisposable
         m_httpClient = new HTTPClient();
         m_lastCheckup = 0;
         // Grab our current IP
-        if (Network.GetInterfaces(true, NetworkInterface.Kind.AUTO).TryUnpack(out networkInterfaces, out _))
+        if (Network.GetInterfaces(true, NetworkInterface.Kind.Any).TryUnpack(out networkInterfaces, out _))
         {
             bool validInterface = false;
             // Takes the first interface that reports both a gateway and an IP address; if none
@@ -154,7 +154,7 @@ public class Client : SubService, IDisposable
                 {
                     deviceMAC = networkInterfaces[i].MAC;
                     // Any interface that is not Ethernet is reported as wifi.
-                    if (networkInterfaces[i].IsKind(NetworkInterface.Kind.ETHERNET))
+                    if (networkInterfaces[i].IsKind(NetworkInterface.Kind.Ethernet))
                     {
                         connectionType = "ethernet";
                     }

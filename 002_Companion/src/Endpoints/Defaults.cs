@@ -6,9 +6,7 @@
 using Companion;
 using Companion.SharedPayloads;
 using Harmony;
-using Harmony.Core;
 using Harmony.Grounds;
-using Harmony.Modules;
 using Microsoft.AspNetCore.Http;
 using System;
 using System.Threading.Tasks;

@@ -19,7 +19,7 @@ namespace Companion.Endpoints
 
             // Disposing the reader also disposes the request body stream, so a request's body can
             // be read this way only once.
-            using (var reader = new StreamReader(context.Request.Body))
+            using (var reader = new System.IO.StreamReader(context.Request.Body))
                 body = await reader.ReadToEndAsync();
 
             return body;

@@ -10,13 +10,11 @@
 using Harmony.Grounds;
 using Harmony.Grounds.FileSystem;
 using Harmony.Grounds.OS;
-using Harmony.Grounds.Serializers;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Net.Http.Headers;
 
-using ZaldaLor;
 
 using System;
 using System.Collections.Generic;
@@ -28,7 +26,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 using Companion.SharedPayloads;
-using SelbeZa;
 
 namespace Companion.Endpoints {
     public class Masslynx : Endpoint {

@@ -76,6 +76,7 @@ public sealed class Error
     public static Error AAERROR_EXCEPTION =>        new Error(5, "Exception caught");
     public static Error AAERROR_TIMEOUT =>          new Error(6, "Timeout reached");
     public static Error AAERROR_ALREADY_EXIST =>    new Error(7, "Element already exists");
+    public static Error AAERROR_FAIL_CONNECTION =>  new Error(8, "Connection failure");
 }
 
 public class Result<T>
@@ -207,5 +208,23 @@ public class Result<T>
             return fallbackValue;
         }
         return m_value;
+    }
+}
+
+/// <summary>
+/// The other forms in which callers unpack a result: into a variable and a result of their own
+/// that keep their values on failure (ref), or that are both set in every case (out).
+/// </summary>
+public static class ResultUnpacking
+{
+    public static bool TryUnpack<T, U>(this Result<T> source, ref T value, ref Result<U> result)
+    {
+        return source.TryUnpack(ref value, out result);
+    }
+
+    public static bool TryUnpack<T>(this Result<T> source, out T value, out Result<_> result)
+    {
+        value = source.Value;
+        return source.TryUnpack(ref value, out result);
     }
 }

@@ -413,7 +413,7 @@ namespace Harmony.Grounds
                             // m_logfile is null.
                             m_logfile = null;
 
-                            logfile.Compress(outputFile, deleteOnSuccess: true).Err();
+                            logfile.Compress(outputFile, removeAfterCompression: true).Err();
 
                             /* Re-initialize to the new log path */
                             Initialize(logfolder.Value.Path);

@@ -240,7 +240,7 @@ namespace Harmony.Network
             GC.SuppressFinalize(this);
         }
 
-        [Tools.DisposalMethod]
+        [Harmony.Grounds.Tools.DisposalMethod]
         protected virtual void Dispose(bool disposing)
         {
             // Non-short-circuit &, but both operands are plain booleans, so it acts as && here.

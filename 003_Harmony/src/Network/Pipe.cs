@@ -625,7 +625,7 @@ namespace Harmony.Network
                 // The timer runs for the whole loop, so each read gets only the remaining budget.
                 // For example, with timeout 1000 and 300 ms spent on the first chunk, the next
                 // read waits at most 700 ms.
-                Timer m_clockwatch = new Timer();
+                Harmony.Grounds.Timer m_clockwatch = new Harmony.Grounds.Timer();
 
                 // Replies longer than 4096 bytes are assembled from several reads.
                 byte[] buffer = new byte[4096];

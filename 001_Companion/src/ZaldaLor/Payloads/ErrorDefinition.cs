@@ -23,7 +23,7 @@ namespace Companion.ZaldaLor.Payloads
     public required string Level { get; set; }
     public required DateTime Timestamp { get; set; }
     public required string DefaultFixMessage { get; set; }
-    public required String DefaultErrorMessage { get; set; }
+    public required string DefaultErrorMessage { get; set; }
     public required List<ErrorParameter> ErrorMessageParams { get; set; }
     public required List<ErrorParameter> FixMessageParams { get; set; }
     public required List<ErrorParameter> LocationParams { get; set; }

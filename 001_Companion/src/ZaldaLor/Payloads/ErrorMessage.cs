@@ -9,7 +9,7 @@ namespace Companion.ZaldaLor.Payloads
 
   public class ErrorMessage : JSON
   {
-    public required List<ErrorDefinition> Errors { get; set; } = new List<ErrorDefinition>();
+    public List<ErrorDefinition> Errors { get; set; } = new List<ErrorDefinition>();
   }
 
 }

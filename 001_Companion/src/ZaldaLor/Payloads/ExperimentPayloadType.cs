@@ -3,7 +3,6 @@
  * and that string, read through GetEnumStringValue, is the name used outside the code. Renaming a
  * member therefore keeps its string, while editing an attribute changes what receivers see.
  */
-using Companion.ZaldaLor.Payloads.Experiment_Description;
 
 using Harmony.Grounds;
 using Harmony.Grounds.Tools;

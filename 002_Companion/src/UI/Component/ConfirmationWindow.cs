@@ -71,7 +71,7 @@ namespace Companion.UI.Component
                     new DockPanel() 
                     { 
                         LastChildFill = true,
-                        Background = Resources.AlmostWhite,
+                        Background = UI.Resources.AlmostWhite,
                         Children = 
                         { 
                            buttons

@@ -16,7 +16,7 @@ namespace Companion.UI.Component
         /// </summary>
         public string? ContentToCopy { get; set; }
 
-        public CopyButton() : base(Resources.IconCopy, "Copy")
+        public CopyButton() : base(UI.Resources.IconCopy, "Copy")
         {
             Click += OnClick;
             PointerExited += OnExit;
@@ -48,7 +48,7 @@ namespace Companion.UI.Component
         {
             // Restores the grey icon, its visibility and the original label, undoing both the
             // hover colour and the copied state.
-            m_icon.Fill = Resources.Grey;
+            m_icon.Fill = UI.Resources.Grey;
             m_icon.IsVisible = true;
             m_content.Text = "Copy";
         }

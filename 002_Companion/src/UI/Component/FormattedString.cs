@@ -161,7 +161,7 @@ namespace Companion.UI.Component
                 else
                 {
                     // Palette entries are functions, called here to produce the brush.
-                    if (Resources.Palette.TryGetValue(arguments, out var resource))
+                    if (UI.Resources.Palette.TryGetValue(arguments, out var resource))
                     {
                         brush = resource();
                     }

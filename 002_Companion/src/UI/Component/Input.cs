@@ -11,9 +11,9 @@ namespace Companion.UI.Component
     {
         public Input(string name) : base(name) 
         {
-            m_input.BorderBrush = Resources.LightGrey;
-            m_input.PointerEntered += (_, _) => m_input.BorderBrush = Resources.DarkGrey;
-            m_input.PointerExited += (_, _) => m_input.BorderBrush = Resources.LightGrey;
+            m_input.BorderBrush = UI.Resources.LightGrey;
+            m_input.PointerEntered += (_, _) => m_input.BorderBrush = UI.Resources.DarkGrey;
+            m_input.PointerExited += (_, _) => m_input.BorderBrush = UI.Resources.LightGrey;
 
             Children.Add(m_input);
         }

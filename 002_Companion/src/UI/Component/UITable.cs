@@ -19,7 +19,7 @@ namespace Companion.UI.Component
         /// </summary>
         private readonly double[] m_columnsWidth;
           
-        public UITable(int height, string[] headers, double[] columnsWidth, Control? footer)
+        public UITable(int height, string[] headers, double[] columnsWidth, Control? footer = null)
         {
             var labels = new StackPanel() { Orientation = Orientation.Horizontal, Height = 40 };
             // Headers and widths may differ in length. For example, widths [100, 200, 50] with
@@ -47,7 +47,7 @@ namespace Companion.UI.Component
                 // column's width.
                 labels.Children.Add(new Border()
                 {
-                    BorderBrush = Resources.LightGrey,
+                    BorderBrush = UI.Resources.LightGrey,
                     BorderThickness = new Thickness(0, 0, 0, 1),
                     Child = label,
                     Background = Brushes.Transparent,
@@ -84,7 +84,7 @@ namespace Companion.UI.Component
                 });
             }
         }
-        public StackPanel AddRow(Control[] columns)
+        public StackPanel AddRow(params Control[] columns)
         {
             var row = new StackPanel() { Orientation = Orientation.Horizontal, Height = 50 };
             // Follows the header rule: missing cells become empty TextBlocks, and controls beyond
@@ -103,7 +103,7 @@ namespace Companion.UI.Component
 
                 row.Children.Add(new Border()
                     {
-                        BorderBrush = Resources.LightGrey,
+                        BorderBrush = UI.Resources.LightGrey,
                         BorderThickness = new Thickness(0, 0, 0, 1),
                         Child = panel,
                         VerticalAlignment = VerticalAlignment.Stretch,

@@ -79,7 +79,7 @@ namespace            Harmony.Grounds.FileSystem
         {
             // Starts at AAOK and is overwritten by the first failing check, so the later steps run
             // only while ret.Ok() holds.
-            var ret                                 = Error.AAOK;
+            Result<_> ret                               = Error.AAOK;
 
             // Any Folder, including a subclass, is accepted; any other target is refused with
             // AAERROR_INVALID_PARAM before the disk is touched.
@@ -243,7 +243,7 @@ namespace            Harmony.Grounds.FileSystem
         {
             // The checks run in order: a missing source gives AAERROR_NOT_FOUND, an existing
             // archive path gives AAERROR_ALREADY_EXIST, and either one skips compression.
-            var ret                             = Error.AAOK;
+            Result<_> ret                           = Error.AAOK;
 
             if (!Exists())
             {
