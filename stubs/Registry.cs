@@ -6,11 +6,11 @@
  */
 namespace Harmony.Grounds.OS;
 
-public enum RegistryHive { CurrentUser, LocalMachine, Users }
+internal enum RegistryHive { CurrentUser, LocalMachine, Users }
 
-public enum RegistryView { Default }
+internal enum RegistryView { Default }
 
-public sealed class RegistryKey : IDisposable {
+internal sealed class RegistryKey : IDisposable {
     private readonly string m_folder;
     private readonly bool m_writable;
 

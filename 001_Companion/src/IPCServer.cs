@@ -17,7 +17,7 @@ public class IPCServer : Runnable
     internal IPCServer()
     {
         m_factory = new Factory();
-        m_factory.RegisterImplementation<IIPCServer, NamedPipeServer>(_ => OperatingSystem.IsWindows());
+        m_factory.RegisterImplementation<IIPCServer, NamedPipeServer>(_ => true);
 
         m_ipcServer = new PipeServer(m_factory, "companion-worker", 10, true);
         m_APIHandler = new Dictionary<string, Action<Guid, object?>>

@@ -44,7 +44,7 @@ internal class InterfaceIPC : Runnable {
 
     internal InterfaceIPC() {
         m_factory = new();
-        m_factory.RegisterImplementation<IIPCServer, NamedPipeServer>(( object[] args ) => OperatingSystem.IsWindows());
+        m_factory.RegisterImplementation<IIPCServer, NamedPipeServer>(( object[] args ) => true);
         // The pipe name must match the one Program's client uses, which scopes the handoff to the
         // current Windows user name.
         m_ipcServer = new(

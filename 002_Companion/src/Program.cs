@@ -73,7 +73,7 @@ static internal class Program {
         if(owns_application) {
             try {
                 using Factory factory = new();
-                factory.RegisterImplementation<IIPCClient, NamedPipeClient>(( object[] args ) => OperatingSystem.IsWindows());
+                factory.RegisterImplementation<IIPCClient, NamedPipeClient>(( object[] args ) => true);
                 using PipeClient ipcClient = new(
                         factory
                         , $"companion-webapi-{Environment.UserName}"

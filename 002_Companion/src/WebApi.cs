@@ -162,7 +162,7 @@ namespace Companion
             m_lastExchangeFailed = false;
 
             m_factory = new Factory();
-            m_factory.RegisterImplementation<IIPCClient, NamedPipeClient>(_ => OperatingSystem.IsWindows());
+            m_factory.RegisterImplementation<IIPCClient, NamedPipeClient>(_ => true);
             m_ipcClient = new PipeClient(m_factory, "companion-worker");
 
             string ip = ApplicationRegistry.Instance.Read<string>("IP").UnpackOr("0.0.0.0");
