@@ -46,13 +46,16 @@ static internal class Program {
                 Logger.DEV( "BOOTSTRAP" );
 
                 AppBuilder avaloniaApp = BuildAvaloniaApp();
-                if(avaloniaApp.Instance is App app) {
+                // The App and its lifetime exist only once the builder is set up.
+                avaloniaApp.AfterSetup( builder => {
+                if(builder.Instance is App app) {
                     if(app.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime lifetime) {
                         // Lets the App release its tray, pipe server and web API when the desktop
                         // lifetime exits; App.Dispose ignores repeat calls.
                         lifetime.Exit += ( _, _ ) => app.Dispose();
                     }
                 }
+                } );
                 try {
                     avaloniaApp.StartWithClassicDesktopLifetime(args);
                 } catch(Exception issue) {
@@ -78,9 +81,9 @@ static internal class Program {
                         factory
                         , $"companion-webapi-{Environment.UserName}"
                 );
-                // The second argument, if any, is forwarded as the command; otherwise the running
+                // The first argument, if any, is forwarded as the command; otherwise the running
                 // copy is just asked to show its window.
-                string command = ( args.Length > 1 ) ? args[1] : "show";
+                string command = ( args.Length > 0 ) ? args[0] : "show";
                 if(ipcClient.Start( 750, false ).Ok()) {
                     // Only the exact reply "ok" counts; a failed call unpacks to an empty string
                     // and keeps the fallback.
@@ -93,7 +96,12 @@ static internal class Program {
             }
         }
         if(owns_application) {
-            MessageBox(IntPtr.Zero, $"Another instance of the application is already running on this system, only one instance at the time can be running.{Environment.NewLine}Please close the other instance before trying again.", "Waters MassLynx Web API", 0x10);
+            string message = $"Another instance of the application is already running on this system, only one instance at the time can be running.{Environment.NewLine}Please close the other instance before trying again.";
+            if(OperatingSystem.IsWindows()) {
+                MessageBox(IntPtr.Zero, message, "Waters MassLynx Web API", 0x10);
+            } else {
+                Console.Error.WriteLine( message );
+            }
         }
     }
     static public AppBuilder BuildAvaloniaApp() {

@@ -172,7 +172,7 @@ namespace Companion
                                 if (localResult.Ok())
                                 {
                                     using HTTPRequest request = new HTTPRequest();
-                                    request.SetContent(newKey);
+                                    request.SetContent(newKey.Value);
                                     localResult = request.AddHeaders(("Authorization", $"Bearer {token}"));
                                     Result<HTTPResponse> response;
                                     if (localResult.Ok() && (response = await http.POST(request)).Ok())
@@ -180,14 +180,6 @@ namespace Companion
                                         if (response.Value.WasSuccessful())
                                         {
                                             Logger.INF($"Brand new API Key [{keyName}] generated and published to ZaldaLor from a DeepLink trigger");
-                                            m_onCreateCallbacks.ForEach(action => action.Invoke(new ApiKey
-                                            {
-                                                Name = newKey.Value.Name,
-                                                AccessKey = newKey.Value.AccessKey,
-                                                SecretKey = newKey.Value.SecretKey,
-                                                Creationtimestamp = newKey.Value.Creationtimestamp,
-                                                LastUsageTimestamp = newKey.Value.LastUsageTimestamp
-                                            }));
                                         }
                                         else
                                         {

@@ -156,6 +156,7 @@ namespace Companion.Endpoints {
         /// application registry. A bad token gives 403; a parse failure, an unknown target or a
         /// failed restart gives 400.
         /// </summary>
+        [ApiEndpoint("/api/masslynx/restart", EndpointType.POST)]
         public static async Task<IResult> RestartEndpoint(HttpContext context) {
             if (ValidateToken(context).Ok()) {
                 Result<RestartPayload?> request = JSON.Unserialize<RestartPayload?>(await ReadBody(context));
@@ -242,6 +243,7 @@ namespace Companion.Endpoints {
         /// found) and forwards it as "masslynx.results". A bad token gives 403; an unparsable body
         /// or a failed exchange gives 400.
         /// </summary>
+        [ApiEndpoint("/api/masslynx/results", EndpointType.POST)]
         public static async Task<IResult> MasslynxResultsEndpoint(HttpContext context) {
             IResult ret;
             if (ValidateToken(context).Ok()) {
