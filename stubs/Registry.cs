@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Windows registry, built only off Windows: each key is a folder below the
  * folder named by the REGISTRY_ROOT environment variable (by default <CommonApplicationData>/registry),
- * one folder per hive, and its values are kept as name=value lines in the file "values" there.
+ * one folder per hive (the current user's being Users/<user ID>), and its values are kept as
+ * name=value lines in the file "values" there.
  * It offers the few members of Microsoft.Win32.RegistryKey that Harmony.Grounds.OS.Registry calls.
  */
 namespace Harmony.Grounds.OS;
@@ -26,7 +27,9 @@ internal sealed class RegistryKey : IDisposable {
     {
         string root = Environment.GetEnvironmentVariable("REGISTRY_ROOT") ??
                       System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "registry");
-        return new RegistryKey(System.IO.Path.Combine(root, hive.ToString()), false);
+        // As on Windows, the current user's hive is the one under its ID (SID there) in Users
+        string folder = hive == RegistryHive.CurrentUser ? System.IO.Path.Combine("Users", Processes.GetUserID(Environment.ProcessId)) : hive.ToString();
+        return new RegistryKey(System.IO.Path.Combine(root, folder), false);
     }
 
     private string Below(string name) => System.IO.Path.Combine(m_folder, name.Replace('\\', '/'));

@@ -53,6 +53,7 @@ namespace Companion.MassLynx
             return new()
             {
                 { "masslynx.reset", HandleMasslynxReset },
+                { "masslynx.results", HandleMassLynxResults },
                 { "masslynx.status." + serial, HandleMasslynxStatus },
                 { "masslynx.analyze." + serial, HandleMasslynxAnalyze },
             };

@@ -554,8 +554,8 @@ namespace Companion.MassLynx
                         var match = asynchroneExecution.Match(batchFilename);
                         if(match.Groups.Count > 2)
                         {
-                            // The parsed timestamp is only used to validate the name; an
-                            // unparseable value returns AAERROR_INVALID_PARAM.
+                            // The parsed timestamp dates the history entry; an unparseable
+                            // value returns AAERROR_INVALID_PARAM.
                             if (DateTime.TryParseExact(match.Groups[1].Value, "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime requestTimestamp))
                             {
                                 if (GetAutolynxTokens().Unpack(out result).IsSome(out (File sampleFile, File abortFile) tokens))
@@ -587,6 +587,15 @@ namespace Companion.MassLynx
                                     if ((result = batchFile.Move(destinationPath)).Ok())
                                     {
                                         Logger.INF($"New sample analysis added to Autolynx Queue at [{destinationPath.Path}]");
+                                        // Recorded as running until GetResultsHistory finds the file in a result folder
+                                        m_history.AppendValue("Acquisition:History", new AnalysisHistory()
+                                        {
+                                            Name = match.Groups[2].Value,
+                                            Result = AnalysisHistory.AnalysisStatus.RUNNING,
+                                            Timestamp = requestTimestamp.ToString("s"),
+                                            FileName = batchFilename
+                                        });
+                                        m_history.CommitChanges();
 
                                         // Considering the task as sucessful if 1 second after the declared enqueue, we have:
                                         // - sampling.sem showning the masslynx service is processing

@@ -77,7 +77,7 @@ namespace Companion.MassLynx
                 string userID = string.Empty;
                 if (Processes.GetProcessOwnerID("AutoLynx").TryUnpack(ref userID, ref result))
                 {
-                    if ((result = m_autolynxSettings.Open(Registry.Handle.HKLM, userID)).Ok())
+                    if ((result = m_autolynxSettings.Open(Registry.Handle.KEY_USERS, userID)).Ok())
                         m_ready = true;
                     else
                         Logger.WRN($"Failure in opening the AutoLynx registry key, the procedure returned the " +

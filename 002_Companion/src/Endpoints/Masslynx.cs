@@ -30,8 +30,8 @@ using Companion.SharedPayloads;
 namespace Companion.Endpoints {
     public class Masslynx : Endpoint {
         /// <summary>
-        /// Returns the SID string of the identity the process runs as. The result stays
-        /// AAERROR_NOT_FOUND on non-Windows systems or when the identity has no user SID. An
+        /// Returns the SID string of the identity the process runs as; on other systems the owner's
+        /// user ID stands for it. The result stays AAERROR_NOT_FOUND when the identity has no user SID. An
         /// exception while reading it is logged and reported as AAERROR_EXCEPTION. The analyze
         /// handler requires a SID, while the status and results handlers fall back to an empty
         /// string.
@@ -48,6 +48,8 @@ namespace Companion.Endpoints {
                     Logger.ERR($"Critical failure while loading the user's SID for registry access: {e}");
                     ret = Error.AAERROR_EXCEPTION;
                 }
+            } else {
+                ret = Processes.GetProcessOwnerID(System.Diagnostics.Process.GetCurrentProcess().ProcessName);
             }
             return ret;
         }
@@ -287,7 +289,7 @@ namespace Companion.Endpoints {
                     string deviceID = string.Empty;
                     // Both lookups write their error into restarted, so the log below reports
                     // whichever one failed. The deviceID is read only when a SID was found, so
-                    // without a SID, as on non-Windows systems, the request ends here.
+                    // without a SID the request ends here.
                     if (GetRegistrySID().TryUnpack(out sid, out restarted)
                         && GetEndpointValue<string>(context, "deviceID").TryUnpack(out deviceID, out restarted)) { 
                             // A missing header passes its error through, and a header without a

@@ -40,8 +40,9 @@ namespace            Harmony.Grounds.FileSystem
             try
             {
                 // Relative paths are resolved against the process's current directory at this
-                // moment; the stored path never changes afterwards.
-                m_path                          = System.IO.Path.GetFullPath(path);
+                // moment; the stored path never changes afterwards. Off Windows the Windows
+                // separators the callers write are turned into the system's one.
+                m_path                          = System.IO.Path.GetFullPath(OperatingSystem.IsWindows() ? path : path.Replace('\\', '/'));
             }
             catch (Exception exception)
             {

@@ -89,8 +89,7 @@ public static class Processes {
         Result<string> output = Error.AAERROR_NOT_FOUND;
         Process? process = GetProcess(name);
         if (null != process) {
-            // On other systems the process is only disposed, and the not-found error is returned
-            // without a log.
+            // On other systems the owner's user ID stands for the SID.
             if (OperatingSystem.IsWindows()) {
                 try {
                     // Get the owner of the desired process and store it in a variable.
@@ -141,6 +140,8 @@ public static class Processes {
                     Logger.ERR($"Failure in retrieving the process [{name}] user ID due to exception: {exception}");
                     output = Error.AAERROR_EXCEPTION;
                 }
+            } else {
+                output = GetUserID(process.Id);
             }
             process.Dispose();
         }
@@ -149,6 +150,12 @@ public static class Processes {
         }
         
         return output;
+    }
+
+    /// Off Windows, the real user ID of the process with the ID [processID], read from procfs
+    internal static string GetUserID(int processID)
+    {
+        return System.IO.File.ReadLines($"/proc/{processID}/status").First(line => line.StartsWith("Uid:")).Split('\t')[1];
     }
 
     /// @brief Starts the process located at the [executionPath] location on disk, in the
@@ -161,7 +168,7 @@ public static class Processes {
             // The returned Process is discarded, so success means only that the launch call didn't
             // throw; the program can still exit or fail later.
             ProcessStartInfo startInfo = new ProcessStartInfo() { 
-                FileName = executionPath, 
+                FileName = OperatingSystem.IsWindows() ? executionPath : executionPath.Replace('\\', '/'),
                 WorkingDirectory = workingFolder
             };
             Process.Start(startInfo);
