@@ -1,8 +1,19 @@
+using System.Net;
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Companion.UI;
+using Harmony.Grounds.OS;
 using Harmony.Network;
 using Microsoft.Extensions.Logging.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestApplication(typeof(Companion.Tests.WorkerTests))]
 
 namespace Companion.Tests;
 
@@ -13,6 +24,7 @@ public sealed class RunningWorker : IAsyncLifetime
 {
     public readonly string Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "masslynx-" + Guid.NewGuid());
     public string MassLynx => Root + "/MassLynx";
+    public readonly string Shared = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Companion-Tests/Shared";
     private Worker? m_worker;
 
     public async Task InitializeAsync()
@@ -33,20 +45,44 @@ public sealed class RunningWorker : IAsyncLifetime
             "[LC Status]\nStatus=1\nReady=1\nFlow Rate=0.6\n%A=98.4\n[Queue Status]\nProcess Running=0\n1=No queue\n");
         System.IO.File.WriteAllText(Root + "/sampling.sem", string.Empty);
 
+        // The desktop app's values, its shared folder (where AutoLynx marks its sampling) and an
+        // AutoLynx program that it can start
+        using (Registry app = new(@"SOFTWARE\ZaldaLor\Masslynx"))
+        {
+            app.Create();
+            app.Write("ApplicationFolderName", "Companion-Tests");
+            app.Write("Port", "5123");
+            app.Write("MasslynxFolder", MassLynx);
+        }
+        System.IO.Directory.CreateDirectory(Shared);
+        System.IO.File.WriteAllText(Shared + "/sampling.sem", string.Empty);
+        System.IO.File.WriteAllText(MassLynx + "/AutoLynx.exe", "#!/bin/sh\n");
+        System.IO.File.SetUnixFileMode(MassLynx + "/AutoLynx.exe", System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserExecute);
+
         m_worker = new(NullLogger<Worker>.Instance);
         await m_worker.StartAsync(CancellationToken.None);
     }
 
     public async Task DisposeAsync()
     {
+        await WebAPI.Instance.Stop();
         await m_worker!.StopAsync(CancellationToken.None);
         m_worker.Dispose();
         System.IO.Directory.Delete(Root, true);
+        System.IO.Directory.Delete(Shared + "/..", true);
     }
 }
 
 public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
 {
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    private static void Click(Window window, string text)
+    {
+        window.GetVisualDescendants().OfType<Button>().Last(button => button.Content as string == text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
     private static async Task<JsonElement> Ask(string request)
     {
         using Factory factory = new();
@@ -98,5 +134,82 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
         Assert.Equal("Processed", (await Ask(page)).GetProperty("samples")[0].GetProperty("result").GetString());
 
         Assert.Equal(400, (await Analyze("plate8.csv", "FILE_NAME\n")).GetProperty("code").GetInt32());
+    }
+
+    [Fact]
+    public async Task WebApiRefusesWrongKeysAndForwardsToTheWorker()
+    {
+        WebAPI.Instance.Start();
+        ApiKey key = SecretManager.Instance.CreateNewKey("lab-client").Value;
+        using HttpClient http = new() { BaseAddress = new Uri("http://localhost:5123") };
+        Task<HttpResponseMessage> Send(HttpMethod method, string path, string accessKey, string secretKey, HttpContent? content = null)
+        {
+            HttpRequestMessage request = new(method, path) { Content = content };
+            request.Headers.Add("x-access-key", accessKey);
+            request.Headers.Add("x-secret-key", secretKey);
+            return http.SendAsync(request);
+        }
+        for (int attempt = 0; attempt < 50 && !await Send(HttpMethod.Get, "/api/version", "", "").ContinueWith(sent => sent.IsCompletedSuccessfully); ++attempt)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("/api/status")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Get, "/api/status", key.AccessKey, key.SecretKey + "x")).StatusCode);
+
+        JsonElement status = JsonDocument.Parse(await (await Send(HttpMethod.Get, "/api/status", key.AccessKey, key.SecretKey)).Content.ReadAsStringAsync()).RootElement;
+        Assert.Equal("LCMS-7", status.GetProperty("devices")[0].GetProperty("id").GetString());
+        JsonElement device = JsonDocument.Parse(await (await Send(HttpMethod.Get, "/api/masslynx/LCMS-7/status", key.AccessKey, key.SecretKey)).Content.ReadAsStringAsync()).RootElement;
+        Assert.Equal(98.4, device.GetProperty("device").GetProperty("reservoirs")[0].GetProperty("content").GetDouble());
+
+        StringContent Samples(string name)
+        {
+            StringContent samples = new("FILE_NAME\nblank_01\n");
+            samples.Headers.Add("Content-Disposition", $"attachment; filename=\"{name}\"");
+            return samples;
+        }
+        string batch = "20261224_111500_plate9-zaldalor-samples-masslynx.csv";
+        Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/masslynx/LCMS-7/analyze", key.AccessKey, key.SecretKey, Samples(batch))).StatusCode);
+        Assert.True(System.IO.File.Exists(worker.Shared + "/" + batch));
+        Assert.NotEqual(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/masslynx/LCMS-7/analyze", key.AccessKey, key.SecretKey, Samples("plate9.csv"))).StatusCode);
+
+        Assert.True(SecretManager.Instance.RevokeKey("lab-client").Ok());
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Get, "/api/status", key.AccessKey, key.SecretKey)).StatusCode);
+    }
+
+    [AvaloniaFact]
+    public void MainWindowCreatesAndRevokesKeys()
+    {
+        MainWindow window = new("http://localhost:5123");
+        window.Show();
+        Click(window, "Create new API key");
+        Window creation = window.OwnedWindows.Single();
+        creation.GetVisualDescendants().OfType<TextBox>().First().Text = "ui-client";
+        Click(creation, "Create API key");
+        string[] shown = creation.GetVisualDescendants().OfType<TextBox>().Select(box => box.Text ?? string.Empty).ToArray();
+        Assert.True(SecretManager.Instance.CheckIsAuthorized(shown[0], shown[1]).Ok());
+        Click(creation, "Close");
+
+        Click(window, "Revoke");
+        Click(window.OwnedWindows.Single(), "Yes");
+        Assert.Equal(Error.AAERROR_INVALID_PARAM, SecretManager.Instance.CheckIsAuthorized(shown[0], shown[1]).Error);
+    }
+
+    [Fact]
+    public async Task SecondStartHandsItsCommandToTheRunningCopy()
+    {
+        // The running copy holds the lock and serves its pipe
+        using System.IO.FileStream held = new(worker.Shared + "/gui.lock", System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None);
+        using Factory factory = new();
+        factory.RegisterImplementation<IIPCServer, NamedPipeServer>(_ => true);
+        using PipeServer running = new(factory, $"companion-webapi-{Environment.UserName}", 1, false);
+        Assert.True(running.Start().Ok());
+        Task<Result<(Guid, string)>> received = Task.Run(() => running.WaitNextPayload(5000));
+
+        Task start = Task.Run(() => typeof(App).Assembly.EntryPoint!.Invoke(null, [new[] { "Zaldalor-Masslynx://keys/new" }]));
+        (Guid id, string command) = (await received).Value;
+        running.SendPayload(id, "ok");
+        await start.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal("Zaldalor-Masslynx://keys/new", command);
     }
 }
