@@ -78,7 +78,9 @@ internal abstract class MessagePipe : IDisposable {
         m_stream.Write(message, 0, message.Length);
     }
 
-    public void Flush() => m_stream.Flush();
+    // A socket keeps no write buffer: Write has already sent the message, and the reader may have
+    // closed its end since, so there is nothing left to flush
+    public void Flush() {}
     public void Close() => m_stream.Close();
     public void Dispose() => m_stream.Dispose();
 }
