@@ -114,7 +114,7 @@ namespace Companion.Rabbit
             Result result = Error.AAOK;
 
             ConnectionFactory factory = new();
-            factory.HostName = token.Host;
+            factory.HostName = new Uri(token.Host).Host;
             factory.Port = token.Port;
             factory.UserName = token.LabDeviceId == null ? $"server"  : $"device_{token.LabId}_{token.LabDeviceId}";
             factory.Password = token.LabDeviceId == null ? token.Token : "DEVICE";
@@ -128,7 +128,7 @@ namespace Companion.Rabbit
             );
             factory.Ssl.Enabled = true;
             factory.Ssl.Version = System.Security.Authentication.SslProtocols.Tls13;
-            factory.Ssl.ServerName = token.Host;
+            factory.Ssl.ServerName = new Uri(token.Host).Host;
 
             m_connection = await factory.CreateConnectionAsync();
             if (m_connection != null && m_connection.IsOpen)
@@ -167,6 +167,8 @@ namespace Companion.Rabbit
             // New connection
             if (m_connected == false)
             {
+                // The pairing or dropped connection goes first, with the exclusive queue it holds
+                Disconnect();
                 m_serialNumber = token.SerialNumber;
 
                 // Fully identified before.
