@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -59,6 +60,8 @@ public sealed class RunningWorker : IAsyncLifetime
         System.IO.File.WriteAllText(MassLynx + "/AutoLynx.exe", "#!/bin/sh\n");
         System.IO.File.SetUnixFileMode(MassLynx + "/AutoLynx.exe", System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserExecute);
 
+        // One process hosts both programs: the worker's settings over the desktop app's
+        Harmony.Application.Configuration.DefineCacheFolder(new Folder(AppContext.BaseDirectory + "worker"));
         m_worker = new(NullLogger<Worker>.Instance);
         await m_worker.StartAsync(CancellationToken.None);
     }
@@ -211,5 +214,47 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
         running.SendPayload(id, "ok");
         await start.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal("Zaldalor-Masslynx://keys/new", command);
+    }
+
+    [Fact]
+    public async Task ZaldaLorPairsTheDeviceAndRunsAProtocolOnIt()
+    {
+        // AutoLynx, run by this user from the MassLynx folder, takes the protocol's batch from its queue
+        using (Registry settings = new(@"SOFTWARE\Micromass\AutoLynx\Settings"))
+        {
+            settings.Create();
+            settings.Write("Filters", "*.spl");
+            settings.Write("QueueDir", @".\Queue");
+        }
+        System.IO.Directory.CreateDirectory(worker.MassLynx + "/Queue");
+        System.IO.File.Copy("/bin/sleep", worker.MassLynx + "/AutoLynx", true);
+        using System.Diagnostics.Process autoLynx = System.Diagnostics.Process.Start(worker.MassLynx + "/AutoLynx", "60");
+        System.IO.Directory.CreateDirectory("C:");
+        System.IO.File.WriteAllText("C:/automatizationTest2.spl", "FILE_NAME\nqc_01\n");
+        string serial = $"LCMS-{Environment.ProcessId}", token = Worker.Instance!.WorkingFolder.Path + $"/tokens/{serial}.xml";
+        static bool Sent(List<JsonObject> replies, string type) => replies.Any(reply => (string?)reply["type"] == type);
+        try
+        {
+            await using global::ZaldaLor.Server server = new();
+            await server.Open();
+            global::ZaldaLor.Device device = await server.Pair(serial, "MassLynx");
+            JsonElement paired = JsonDocument.Parse(System.IO.File.ReadAllText(token)).RootElement;
+            Assert.Equal((device.LabId, device.LabDeviceId), (paired.GetProperty("labId").GetInt32(), paired.GetProperty("labDeviceId").GetInt32()));
+
+            List<JsonObject> replies = await server.Run(serial);
+            Assert.Equal("auto", (string?)replies.Single(reply => (string?)reply["type"] == "DeployResponse")["experiment"]!["actions"]![0]!["auto"]);
+            Assert.True(Sent(replies, "ActionReturned") && !Sent(replies, "NewError"));
+            Assert.True(System.IO.File.Exists(worker.MassLynx + "/Queue/automatizationTest2.spl"));
+
+            // With the batch gone, the step fails and the device reports it in error
+            replies = await server.Run(serial);
+            Assert.True(Sent(replies, "NewError"));
+            Assert.Contains(replies, reply => (string?)reply["content"]?["status"] == "in_error");
+        }
+        finally
+        {
+            autoLynx.Kill();
+            System.IO.File.Delete(token);
+        }
     }
 }

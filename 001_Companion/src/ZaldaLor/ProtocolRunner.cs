@@ -111,11 +111,11 @@ namespace Companion.ZaldaLor
       {
         Task<Result<_>>? ongoing= null;
         // Waiting here first means an action starts only after StartAction asked for it, or after
-        // Abort raised the counter to release the loop.
+        // Abort raised the counter to release the loop, in which case no action starts.
         m_synchronization.WaitPositive();
         using (new ScopeLock(m_lock))
         {
-          if(m_protocol != null)
+          if(m_protocol != null && !IsKillRequired())
           {
             currentIndex++;
             Logger.DBG($"Now executing action #{currentIndex}");
