@@ -113,6 +113,15 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
     }
 
     [Fact]
+    public async Task WorkerDumpsItsLogfileIntoTheGivenFolder()
+    {
+        string folder = System.IO.Directory.CreateDirectory(worker.Root + "/logs").FullName;
+        Assert.Equal(200, (await Ask(JsonSerializer.Serialize(new { type = "dumpLogfiles", content = folder }))).GetProperty("code").GetInt32());
+        Assert.True(System.IO.File.Exists(folder + "/" + System.IO.Path.GetFileName(Logger.Path)));
+        Assert.Equal(400, (await Ask("{\"type\":\"dumpLogfiles\",\"content\":7}")).GetProperty("code").GetInt32());
+    }
+
+    [Fact]
     public async Task WorkerReportsMassLynxStatusFromItsStatusFile()
     {
         JsonElement status = await Ask("{\"type\":\"masslynx.status\",\"deviceId\":\"LCMS-7\",\"content\":\"lab-user\"}");
