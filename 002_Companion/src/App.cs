@@ -174,7 +174,8 @@ public sealed class App : Avalonia.Application, IDisposable {
     }
 
     private async Task TerminateApplication() {
-        // Stays empty off Windows or if the SID cannot be read, and is sent as-is.
+        // Off Windows the owner's user ID stands for the SID, as in the other MassLynx requests.
+        // Stays empty if it cannot be read, and is sent as-is.
         string owner = string.Empty;
         if(OperatingSystem.IsWindows()) {
             try {
@@ -185,6 +186,8 @@ public sealed class App : Avalonia.Application, IDisposable {
             } catch(Exception issue) {
                 Logger.ERR($"Critical failure while loading the user's SID for registry access: {issue}");
             }
+        } else {
+            owner = Processes.GetProcessOwnerID( System.Diagnostics.Process.GetCurrentProcess().ProcessName ).UnpackOr( string.Empty );
         }
         Logger.INF( $"About to terminate the GUI application, MassLynx controller will now get reset" );
         // The reset is requested before the web API is stopped below, since the request goes

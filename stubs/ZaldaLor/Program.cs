@@ -1,6 +1,7 @@
 /*
  * Stand-in for the ZaldaLor server (see Server.cs): `pair <serial> <model>` pairs a device of the
- * worker, `run <serial>` runs a protocol on a paired device and prints its replies.
+ * worker, `run <serial>` runs a protocol on a paired device and prints its replies, `revoke <serial>`
+ * revokes a paired device.
  */
 using ZaldaLor;
 
@@ -15,7 +16,10 @@ switch (args)
     case ["run", string serial]:
         await server.Run(serial);
         return 0;
+    case ["revoke", string serial]:
+        await server.Revoke(serial);
+        return 0;
     default:
-        Console.Error.WriteLine("usage: zaldalor pair <serial> <model> | zaldalor run <serial>");
+        Console.Error.WriteLine("usage: zaldalor pair <serial> <model> | zaldalor run <serial> | zaldalor revoke <serial>");
         return 2;
 }

@@ -159,6 +159,13 @@ public sealed class Server : IAsyncDisposable
         return replies;
     }
 
+    /// Revokes a paired device, which then forgets its token.
+    public async Task Revoke(string serial)
+    {
+        Device device = Load().Single(paired => paired.Serial == serial);
+        await Publish("device_cmds", $"device.{device.LabDeviceId}.DeviceRevoke", new { type = "DeviceRevoke", labId = device.LabId, labDeviceId = device.LabDeviceId });
+    }
+
     private List<Device> Load()
     {
         string path = m_data + "/devices.json";

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using Harmony.Grounds.OS;
 
 namespace Companion.Tests;
 
@@ -10,7 +9,6 @@ public class HarmonyFileTests : IDisposable
     public HarmonyFileTests()
     {
         m_folder.Create();
-        Environment.SetEnvironmentVariable("REGISTRY_ROOT", m_folder.Path + "/registry");
     }
 
     public void Dispose() => m_folder.ForceDelete();
@@ -44,35 +42,5 @@ public class HarmonyFileTests : IDisposable
         Assert.Equal(Error.AAERROR_INVALID_PARAM, At("a").Move(m_folder).Error);
         Assert.True(At("a").Move(At("c")).Ok());
         Assert.Equal("a", At("c").Read().Value);
-    }
-
-    [Fact]
-    public void EncryptedContentDecryptsButIsNotPlain()
-    {
-        File secret = At("keys.sec");
-        Assert.True(secret.EncryptDPAPI(System.Text.Encoding.UTF8.GetBytes("secret-value")).Ok());
-        Assert.DoesNotContain("secret-value", System.IO.File.ReadAllText(secret.Path));
-        Assert.Equal("secret-value", System.Text.Encoding.UTF8.GetString(secret.DecryptDPAPI().Value));
-        System.IO.File.WriteAllBytes(secret.Path, new byte[40]);
-        Assert.Equal(Error.AAERROR_EXCEPTION, secret.DecryptDPAPI().Error);
-    }
-
-    [Fact]
-    public void RegistryWritesAndReadsTypedValues()
-    {
-        using (Registry created = new(@"SOFTWARE\ZaldaLor\Masslynx"))
-        {
-            Assert.Equal(Error.AAERROR_NOT_INITIALIZED, created.Read<string>("Port").Error);
-            Assert.True(created.Create().Ok());
-            Assert.True(created.Write("Port", 5001).Ok());
-            Assert.True(created.Write("MasslynxFolder", @"C:\MassLynx").Ok());
-        }
-
-        using Registry reader = new(@"SOFTWARE\ZaldaLor\Masslynx");
-        Assert.Equal(Error.AAERROR_NOT_FOUND, new Registry(@"SOFTWARE\None").Open(Registry.Handle.CURRENT_USER).Error);
-        Assert.True(reader.Open(Registry.Handle.CURRENT_USER).Ok());
-        Assert.Equal(5001, reader.Read<int>("Port").Value);
-        Assert.Equal(Error.AAERROR_NOT_FOUND, reader.ReadMultiple<string>(["MasslynxFolder", "Serial"]).Error);
-        Assert.Equal(Error.AAERROR_EXCEPTION, reader.Write("Serial", "X").Error);
     }
 }

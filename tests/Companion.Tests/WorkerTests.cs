@@ -97,6 +97,33 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
         return JsonDocument.Parse(reply.Value).RootElement;
     }
 
+    private readonly HttpClient m_http = new() { BaseAddress = new Uri("http://localhost:5123") };
+
+    /// The desktop app's web API, once it answers
+    private async Task OpenWebApi()
+    {
+        WebAPI.Instance.Start();
+        for (int attempt = 0; attempt < 50 && !await m_http.GetAsync("/api/version").ContinueWith(sent => sent.IsCompletedSuccessfully); ++attempt)
+        {
+            await Task.Delay(100);
+        }
+    }
+
+    private Task<HttpResponseMessage> Send(HttpMethod method, string path, ApiKey key, HttpContent? content = null, string wrongSecret = "")
+    {
+        HttpRequestMessage request = new(method, path) { Content = content };
+        request.Headers.Add("x-access-key", key.AccessKey);
+        request.Headers.Add("x-secret-key", key.SecretKey + wrongSecret);
+        return m_http.SendAsync(request);
+    }
+
+    private static StringContent Samples(string name)
+    {
+        StringContent samples = new("FILE_NAME\nblank_01\n");
+        samples.Headers.Add("Content-Disposition", $"attachment; filename=\"{name}\"");
+        return samples;
+    }
+
     private static Task<JsonElement> Analyze(string name, string samples) => Ask("{\"type\":\"masslynx.analyze\",\"deviceId\":\"LCMS-7\",\"content\":" +
         JsonSerializer.Serialize(new { name, samples, sid = "lab-user" }) + "}");
 
@@ -151,42 +178,50 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
     [Fact]
     public async Task WebApiRefusesWrongKeysAndForwardsToTheWorker()
     {
-        WebAPI.Instance.Start();
+        await OpenWebApi();
         ApiKey key = SecretManager.Instance.CreateNewKey("lab-client").Value;
-        using HttpClient http = new() { BaseAddress = new Uri("http://localhost:5123") };
-        Task<HttpResponseMessage> Send(HttpMethod method, string path, string accessKey, string secretKey, HttpContent? content = null)
-        {
-            HttpRequestMessage request = new(method, path) { Content = content };
-            request.Headers.Add("x-access-key", accessKey);
-            request.Headers.Add("x-secret-key", secretKey);
-            return http.SendAsync(request);
-        }
-        for (int attempt = 0; attempt < 50 && !await Send(HttpMethod.Get, "/api/version", "", "").ContinueWith(sent => sent.IsCompletedSuccessfully); ++attempt)
-        {
-            await Task.Delay(100);
-        }
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("/api/status")).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Get, "/api/status", key.AccessKey, key.SecretKey + "x")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await m_http.GetAsync("/api/status")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Get, "/api/status", key, wrongSecret: "x")).StatusCode);
 
-        JsonElement status = JsonDocument.Parse(await (await Send(HttpMethod.Get, "/api/status", key.AccessKey, key.SecretKey)).Content.ReadAsStringAsync()).RootElement;
+        JsonElement status = JsonDocument.Parse(await (await Send(HttpMethod.Get, "/api/status", key)).Content.ReadAsStringAsync()).RootElement;
         Assert.Equal("LCMS-7", status.GetProperty("devices")[0].GetProperty("id").GetString());
-        JsonElement device = JsonDocument.Parse(await (await Send(HttpMethod.Get, "/api/masslynx/LCMS-7/status", key.AccessKey, key.SecretKey)).Content.ReadAsStringAsync()).RootElement;
+        JsonElement device = JsonDocument.Parse(await (await Send(HttpMethod.Get, "/api/masslynx/LCMS-7/status", key)).Content.ReadAsStringAsync()).RootElement;
         Assert.Equal(98.4, device.GetProperty("device").GetProperty("reservoirs")[0].GetProperty("content").GetDouble());
 
-        StringContent Samples(string name)
-        {
-            StringContent samples = new("FILE_NAME\nblank_01\n");
-            samples.Headers.Add("Content-Disposition", $"attachment; filename=\"{name}\"");
-            return samples;
-        }
         string batch = "20261224_111500_plate9-zaldalor-samples-masslynx.csv";
-        Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/masslynx/LCMS-7/analyze", key.AccessKey, key.SecretKey, Samples(batch))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/masslynx/LCMS-7/analyze", key, Samples(batch))).StatusCode);
         Assert.True(System.IO.File.Exists(worker.Shared + "/" + batch));
-        Assert.NotEqual(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/masslynx/LCMS-7/analyze", key.AccessKey, key.SecretKey, Samples("plate9.csv"))).StatusCode);
+        HttpResponseMessage misnamed = await Send(HttpMethod.Post, "/api/masslynx/LCMS-7/analyze", key, Samples("plate9.csv"));
+        Assert.Equal(HttpStatusCode.BadRequest, misnamed.StatusCode);
+        Assert.Equal("Failure in parsing the Sample List. Invalid method name", JsonDocument.Parse(await misnamed.Content.ReadAsStringAsync()).RootElement.GetProperty("title").GetString());
 
         Assert.True(SecretManager.Instance.RevokeKey("lab-client").Ok());
-        Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Get, "/api/status", key.AccessKey, key.SecretKey)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Get, "/api/status", key)).StatusCode);
+    }
+
+    [Fact]
+    public async Task ResetOnTheDesktopAppsExitAbortsAutoLynxAndLaterAnalysesStillQueue()
+    {
+        await OpenWebApi();
+        ApiKey key = SecretManager.Instance.CreateNewKey("reset-client").Value;
+        Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/masslynx/LCMS-7/analyze", key, Samples("20261224_121500_plate10-zaldalor-samples-masslynx.csv"))).StatusCode);
+
+        // AutoLynx ends its sampling once its abort file appears
+        System.IO.File.Copy("/bin/bash", worker.MassLynx + "/AutoLynx", true);
+        using System.Diagnostics.Process autoLynx = System.Diagnostics.Process.Start(worker.MassLynx + "/AutoLynx",
+            ["-c", $"until [ -e '{worker.Shared}/abort.sem' ]; do sleep 0.1; done; rm '{worker.Shared}/sampling.sem'"]);
+        string owner = Processes.GetProcessOwnerID(System.Diagnostics.Process.GetCurrentProcess().ProcessName).Value;
+        Assert.Equal(200, (await Ask(JsonSerializer.Serialize(new { type = "masslynx.reset", content = owner }))).GetProperty("code").GetInt32());
+        Assert.False(System.IO.File.Exists(worker.Shared + "/sampling.sem") || System.IO.File.Exists(worker.Shared + "/abort.sem"));
+        System.IO.File.WriteAllText(worker.Shared + "/sampling.sem", string.Empty);
+
+        // A reset with no owner opens no key, and leaves none believed open
+        Assert.Equal(500, (await Ask("{\"type\":\"masslynx.reset\",\"content\":\"\"}")).GetProperty("code").GetInt32());
+        string batch = "20261224_131500_plate11-zaldalor-samples-masslynx.csv";
+        Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/masslynx/LCMS-7/analyze", key, Samples(batch))).StatusCode);
+        Assert.True(System.IO.File.Exists(worker.Shared + "/" + batch));
+        SecretManager.Instance.RevokeKey("reset-client");
     }
 
     [AvaloniaFact]
@@ -265,5 +300,22 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
             autoLynx.Kill();
             System.IO.File.Delete(token);
         }
+    }
+
+    [Fact]
+    public async Task ZaldaLorRevokesAPairedDevice()
+    {
+        string serial = $"LCMS-R{Environment.ProcessId}", token = Worker.Instance!.WorkingFolder.Path + $"/tokens/{serial}.xml";
+        await using global::ZaldaLor.Server server = new();
+        await server.Open();
+        await server.Pair(serial, "MassLynx");
+        Assert.True(System.IO.File.Exists(token));
+
+        await server.Revoke(serial);
+        for (int attempt = 0; attempt < 50 && System.IO.File.Exists(token); ++attempt)
+        {
+            await Task.Delay(100);
+        }
+        Assert.False(System.IO.File.Exists(token));
     }
 }

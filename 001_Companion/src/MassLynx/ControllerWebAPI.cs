@@ -41,8 +41,8 @@ namespace Companion.MassLynx
         }
 
         /// <summary>
-        /// User SID whose per-user settings key is currently open; it changes only after a
-        /// successful open, so an empty value means no user key has been opened yet.
+        /// User SID whose per-user settings key is currently open; it is set by a successful open
+        /// and emptied by a failed one, so an empty value means no user key is open.
         /// </summary>
         private string m_activeSID;
 
@@ -140,13 +140,14 @@ namespace Companion.MassLynx
                 m_autolynxSettings = new("SOFTWARE\\Micromass\\AutoLynx\\Settings");
                 if ((result = m_autolynxSettings.Open(Harmony.Grounds.OS.Registry.Handle.KEY_USERS, SID, false)).Ok())
                 {
-                    // The SID is stored only on success, so after a failed open the next call with
-                    // the same SID tries again. Meanwhile the field holds an unopened key, and the
-                    // IsOpen checks elsewhere report not-initialized.
                     m_activeSID = SID;
                 }
                 else
                 {
+                    // No key is open any more, so the next call with any other SID, the previous
+                    // user's included, tries again. Meanwhile the field holds an unopened key, and
+                    // the IsOpen checks elsewhere report not-initialized.
+                    m_activeSID = string.Empty;
                     Logger.ERR($"Failure while opening the application's registry keys: {result}");
                 }
             }

@@ -473,13 +473,14 @@ namespace Companion.Rabbit
             return result;
         }
 
-        // Server resets the state of the device.
+        // Server resets the state of the device. The setting names its token file in the working
+        // folder, {0} standing for its serial number.
         private async Task<Result> OnDeviceRevoke(string json)
         {
             Result result = Configuration.GetValue<string>("Configuration:Companion:Authtoken")
                                          .AndThen<_>((value) =>
                                          {
-                                             File file = new File(value);
+                                             File file = new File(Path.Combine(Worker.Instance.WorkingFolder.Path, string.Format(value, m_serialNumber)));
                                              return file.Delete();
                                          });
 
