@@ -83,7 +83,7 @@ public class IPCServer : Runnable
                 Result<ZaldaLor.Payloads.PairingResponse> deserializedAsPairing = JSON.Unserialize<ZaldaLor.Payloads.PairingResponse>(incoming.payload);
                 if (deserializedAsPairing.Ok())
                 {
-                    Logger.INF($"New pairing process has been triggered ! [{incoming.payload}]");
+                    Logger.INF($"New pairing process has been triggered ! [{deserializedAsPairing.Value!.SerialNumber}]");
 
                     string masslynxTokenFolder = Path.Combine(Worker.Instance.WorkingFolder.Path, "tokens");
                     Folder tokens = new(masslynxTokenFolder);

@@ -77,8 +77,8 @@ public sealed class Server : IAsyncDisposable
         string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
         string pairingQueue = "devicepairing-" + token, reply = "pairing-reply-" + token;
 
-        // Until it is identified, the device logs in with the pairing user's ID and no lab
-        await OpenAccount($"device__{userId}");
+        // Until it is identified, the device logs in with the pairing user's ID, no lab and the pairing token
+        await OpenAccount($"device__{userId}", token);
         await m_channel!.QueueBindAsync(m_queue, "pairing", reply);
         await m_channel.QueueBindAsync(m_queue, "device_events", $"device.{device.LabDeviceId}.*");
         using (Factory factory = new())
@@ -101,11 +101,12 @@ public sealed class Server : IAsyncDisposable
         {
             throw new InvalidOperationException($"device {serial} refused the pairing check");
         }
-        await OpenAccount($"device_{device.LabId}_{device.LabDeviceId}");
+        string deviceToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        await OpenAccount($"device_{device.LabId}_{device.LabDeviceId}", deviceToken);
         await Publish("pairing", pairingQueue, new
         {
             type = "DevicePairingIndentifications",
-            token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(),
+            token = deviceToken,
             labId = device.LabId,
             labDeviceId = device.LabDeviceId
         });
@@ -172,20 +173,21 @@ public sealed class Server : IAsyncDisposable
         return System.IO.File.Exists(path) ? JsonSerializer.Deserialize<List<Device>>(System.IO.File.ReadAllText(path), s_json)! : [];
     }
 
-    private async Task OpenAccount(string user)
+    /// Opens the device's account, whose password is the token the device was given
+    private async Task OpenAccount(string user, string password)
     {
-        (await m_management.PutAsJsonAsync($"users/{user}", new { password = "DEVICE", tags = "" })).EnsureSuccessStatusCode();
+        (await m_management.PutAsJsonAsync($"users/{user}", new { password, tags = "" })).EnsureSuccessStatusCode();
         (await m_management.PutAsJsonAsync($"permissions/devices/{user}", new { configure = ".*", write = ".*", read = ".*" })).EnsureSuccessStatusCode();
     }
 
-    private async Task Publish(string exchange, string routingKey, object message)
+    public async Task Publish(string exchange, string routingKey, object message)
     {
         Console.WriteLine($"-> {exchange} {routingKey}");
         await m_channel!.BasicPublishAsync(exchange, routingKey, false, new BasicProperties { AppId = AppId }, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(message, s_json)));
     }
 
     /// Waits for the next message of a type, keeping the others it passes in skipped
-    private async Task<JsonObject> Next(string type, List<JsonObject>? skipped = null)
+    public async Task<JsonObject> Next(string type, List<JsonObject>? skipped = null)
     {
         using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(30));
         while (true)

@@ -172,6 +172,16 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
         System.IO.File.Move(worker.Root + "/queue/" + batch, worker.MassLynx + "/Processed/" + batch);
         Assert.Equal("Processed", (await Ask(page)).GetProperty("samples")[0].GetProperty("result").GetString());
 
+        // The last page holds only the entries left
+        int total = (await Ask(page)).GetProperty("totalFound").GetInt32();
+        string last = $"{{\"type\":\"masslynx.results\",\"content\":{{\"start\":{total - 1},\"numberOfElements\":5,\"sid\":\"lab-user\"}}}}";
+        Assert.Equal(1, (await Ask(last)).GetProperty("samples").GetArrayLength());
+
+        // A name given with its folder is queued under its own name
+        string named = "20261224_103000_plate7b-zaldalor-samples-masslynx.csv";
+        Assert.Equal(200, (await Analyze("plates/" + named, "FILE_NAME\nblank_01\n")).GetProperty("code").GetInt32());
+        Assert.True(System.IO.File.Exists(worker.Root + "/queue/" + named));
+
         Assert.Equal(400, (await Analyze("plate8.csv", "FILE_NAME\n")).GetProperty("code").GetInt32());
     }
 
@@ -211,6 +221,7 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
         System.IO.File.Copy("/bin/bash", worker.MassLynx + "/AutoLynx", true);
         using System.Diagnostics.Process autoLynx = System.Diagnostics.Process.Start(worker.MassLynx + "/AutoLynx",
             ["-c", $"until [ -e '{worker.Shared}/abort.sem' ]; do sleep 0.1; done; rm '{worker.Shared}/sampling.sem'"]);
+        while (!Processes.IsRunning("AutoLynx")) await Task.Delay(50);
         string owner = Processes.GetProcessOwnerID(System.Diagnostics.Process.GetCurrentProcess().ProcessName).Value;
         Assert.Equal(200, (await Ask(JsonSerializer.Serialize(new { type = "masslynx.reset", content = owner }))).GetProperty("code").GetInt32());
         Assert.False(System.IO.File.Exists(worker.Shared + "/sampling.sem") || System.IO.File.Exists(worker.Shared + "/abort.sem"));
@@ -279,6 +290,17 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
         static bool Sent(List<JsonObject> replies, string type) => replies.Any(reply => (string?)reply["type"] == type);
         try
         {
+            // A server that cannot be reached leaves the worker running
+            using (Factory factory = new())
+            {
+                factory.RegisterImplementation<IIPCClient, NamedPipeClient>(_ => true);
+                using PipeClient client = new(factory, "companion-worker");
+                Assert.True(client.Start(5000, true).Ok());
+                client.Send(JsonSerializer.Serialize(new { userId = 1, token = "t", serialNumber = serial, host = "https://zaldalor.invalid", model = "MassLynx" }));
+            }
+            await Task.Delay(1000);
+            Assert.True((await Ask("{\"type\":\"status\"}")).GetProperty("ready").GetBoolean());
+
             await using global::ZaldaLor.Server server = new();
             await server.Open();
             global::ZaldaLor.Device device = await server.Pair(serial, "MassLynx");
@@ -294,6 +316,11 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
             replies = await server.Run(serial);
             Assert.True(Sent(replies, "NewError"));
             Assert.Contains(replies, reply => (string?)reply["content"]?["status"] == "in_error");
+
+            // A protocol that cannot be read leaves the device ready again
+            await server.Publish("device_cmds", $"device.{device.LabDeviceId}.PreDeploy", new { type = "PreDeploy", experiment = new { id = 7 } });
+            Assert.Equal("busy", (string?)(await server.Next("DeviceStatus"))["content"]?["status"]);
+            Assert.Equal("ready", (string?)(await server.Next("DeviceStatus"))["content"]?["status"]);
         }
         finally
         {

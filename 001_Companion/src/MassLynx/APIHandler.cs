@@ -283,9 +283,10 @@ namespace Companion.MassLynx
                         {
 
                             // Save the payload to a file still on the service side, then "enqueue" it to MassLyx's own
-                            // inner task management system for the automated analysis of certain tasks.
+                            // inner task management system for the automated analysis of certain tasks. Only the
+                            // name's last part is taken, so the file stays in the working folder.
 
-                            File tmp = new($"{Worker.Instance.WorkingFolder.Path}/{request.Name}");
+                            File tmp = new($"{Worker.Instance.WorkingFolder.Path}/{Path.GetFileName(request.Name.Replace('\\', '/'))}");
 
                             if ((result = tmp.Create()).Ok())
                             {

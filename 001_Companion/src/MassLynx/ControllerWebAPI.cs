@@ -579,13 +579,13 @@ namespace Companion.MassLynx
                                     if (tokens.abortFile.Exists())
                                     {
                                         Logger.WRN("The abort semaphore was present and has to be removed before enqueuing a new sample file");
-                                        // The result of this deletion is not checked; enqueuing
-                                        // goes on either way.
-                                        tokens.abortFile.Delete();
+                                        // A semaphore that stays would abort the batch, so
+                                        // nothing is queued then.
+                                        result = tokens.abortFile.Delete();
                                     }
 
                                     // IMPORTANT the current code assumes the current batch file is under a temporary path that will be deleted as soon as Enqueue is called: so the file MUST be moved into AutoLynx's batchfile queue path
-                                    if ((result = batchFile.Move(destinationPath)).Ok())
+                                    if (result.Ok() && (result = batchFile.Move(destinationPath)).Ok())
                                     {
                                         Logger.INF($"New sample analysis added to Autolynx Queue at [{destinationPath.Path}]");
                                         // Recorded as running until GetResultsHistory finds the file in a result folder
@@ -715,10 +715,11 @@ namespace Companion.MassLynx
 
                     // History is stored oldest first. With 10 entries, startID 2 and
                     // numberOfElements 3, startIndex is max(0, 10-2-3) = 5 and the count is min(3,
-                    // 10-5) = 3. Entries 5 to 7 are selected and then reversed to 7, 6, 5, which
-                    // skips the two newest (9 and 8).
+                    // 10-2-5) = 3. Entries 5 to 7 are selected and then reversed to 7, 6, 5, which
+                    // skips the two newest (9 and 8). A last page holds only what is left, and a
+                    // startID past the end none.
                     int startIndex = Math.Max(0, history.Count - startID - numberOfElements);
-                    int numberOfCalculatedElements = Math.Min(numberOfElements, history.Count - startIndex);
+                    int numberOfCalculatedElements = Math.Min(numberOfElements, history.Count - startID - startIndex);
 
                     // The scan runs from the newest entry backwards and stops at the first entry
                     // that is not RUNNING, so only the run of RUNNING entries at the tail is

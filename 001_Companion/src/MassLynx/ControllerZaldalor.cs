@@ -213,8 +213,8 @@ namespace Companion.MassLynx
 
                         if (currentFilter != $"*{batchExtension}")
                         {
-                            Logger.DBG("AutoLynx is currently handling [{compatibleExtension}] which is invalid with " +
-                                "out target [*{batchExtension}]");
+                            Logger.DBG($"AutoLynx is currently handling [{currentFilter}] which is invalid with " +
+                                $"out target [*{batchExtension}]");
                             result = Error.AAERROR_INVALID_PARAM;
                         }
 
@@ -307,7 +307,7 @@ namespace Companion.MassLynx
                 };
             }
 
-            return result;
+            return m_features.Tools != null;
         }
     }
 }

@@ -19,6 +19,7 @@ public sealed class Exchanger : IDisposable
     readonly AsyncEventingBasicConsumer m_consumer;
     readonly string m_exchange;
     readonly string m_routingKey;
+    readonly string m_bindingKey;
     readonly string m_queueName;
 
     public string Name => m_exchange;
@@ -30,12 +31,13 @@ public sealed class Exchanger : IDisposable
     /// </summary>
     public Func<object, BasicDeliverEventArgs, Task<Result<bool>>>? OnReceive { get; set; }
 
-    private Exchanger(IChannel channel, string queueName, string exchangeName, string routingKey)
+    private Exchanger(IChannel channel, string queueName, string exchangeName, string routingKey, string? bindingKey = null)
     {
         m_channel = channel;
         m_consumer = new AsyncEventingBasicConsumer(m_channel);
         m_exchange = exchangeName;
         m_routingKey = routingKey;
+        m_bindingKey = bindingKey ?? routingKey;
         m_queueName = queueName;
 
         m_consumer.ReceivedAsync += async (sender, eventArguments) =>
@@ -72,8 +74,8 @@ public sealed class Exchanger : IDisposable
             } else {
                 // A trailing star is dropped only from the stored key: binding with "lab.*" binds
                 // the queue with "lab.*", but Send then defaults to "lab." followed by the
-                // payload's Type.
-                Exchanger exchanger = new(channel, queueName, exchangeName, routingKey.Remove(routingKey.Length-1, 1));
+                // payload's Type. The full key is kept for the unbind.
+                Exchanger exchanger = new(channel, queueName, exchangeName, routingKey.Remove(routingKey.Length-1, 1), routingKey);
                 await binding;
                 await channel.BasicConsumeAsync(queueName, false, "", true, false, null, exchanger.Consumer);
 
@@ -118,6 +120,6 @@ public sealed class Exchanger : IDisposable
     {
         // The unbind task is discarded, so Dispose returns before it completes and any failure
         // goes unobserved.
-        m_channel.QueueUnbindAsync(m_queueName, m_exchange, m_routingKey);
+        m_channel.QueueUnbindAsync(m_queueName, m_exchange, m_bindingKey);
     }
 }

@@ -79,6 +79,7 @@ namespace Companion.Rabbit
                 exchanger.Dispose();
             }
             m_exchangers.Clear();
+            m_activeExperiment = string.Empty;
 
             if (m_connection != null && m_connection is not null)
             {
@@ -117,7 +118,7 @@ namespace Companion.Rabbit
             factory.HostName = new Uri(token.Host).Host;
             factory.Port = token.Port;
             factory.UserName = token.LabDeviceId == null ? $"server"  : $"device_{token.LabId}_{token.LabDeviceId}";
-            factory.Password = token.LabDeviceId == null ? token.Token : "DEVICE";
+            factory.Password = token.Token;
             factory.VirtualHost = Configuration.GetValue<string>("Configuration:ZaldaLor:VirtualHost")
                 .Match<string>((value) => { return value; },
                 (error) => 
@@ -130,7 +131,14 @@ namespace Companion.Rabbit
             factory.Ssl.Version = System.Security.Authentication.SslProtocols.Tls13;
             factory.Ssl.ServerName = new Uri(token.Host).Host;
 
-            m_connection = await factory.CreateConnectionAsync();
+            try
+            {
+                m_connection = await factory.CreateConnectionAsync();
+            }
+            catch (Exception exception)
+            {
+                Logger.ERR($"Failure in reaching ZaldaLor, the following exception was thrown: {exception}");
+            }
             if (m_connection != null && m_connection.IsOpen)
             {
                 m_channel = await m_connection.CreateChannelAsync();
@@ -556,11 +564,13 @@ namespace Companion.Rabbit
                                             else
                                             {
                                                 Logger.ERR($"The server rejected our log upload call with the result [{resp.Value.StatusCode}");
+                                                result = Error.AAERROR_FAIL_CONNECTION;
                                             }
                                         }
                                         else
                                         {
                                             Logger.ERR($"Failure while sending the logfiles to ZaldaLor, the procedure returned the following result: {resp}");
+                                            result = resp.Error;
                                         }
                                     }
                                 }
@@ -591,6 +601,7 @@ namespace Companion.Rabbit
                 else
                 {
                     Logger.ERR($"Failure in parsing the incoming JSON as a 'ZaldaLorGetLogs' payload");
+                    result = r.Error;
                 }
             }
             else

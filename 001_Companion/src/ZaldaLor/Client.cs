@@ -487,6 +487,7 @@ public class Client : SubService, IDisposable
         {
             Logger.ERR("Failure while deploying the incoming protocol, the procedure returned the following result: " + protocolObject);
             result = protocolObject.Error;
+            await ResetProtocol("");
         }
 
         // The raw incoming text is written to disk even when parsing failed.
@@ -599,7 +600,7 @@ public class Client : SubService, IDisposable
         {
             return;
         });
-        return Error.AAOK;
+        return result;
     }
 
     /// <summary>

@@ -143,12 +143,17 @@ namespace Companion.ZaldaLor
           {
             // Example: StartAction(0), then StartAction(2) while action 0 runs, leaves
             // m_zaldaLorIndex at 2. The counter then becomes 2 after action 0, 1 after action 1
-            // and 0 after action 2, and the loop waits for the next request.
-            m_synchronization.SetReferences(m_zaldaLorIndex.Value - currentIndex); 
+            // and 0 after action 2, and the loop waits for the next request. The lock keeps a
+            // StartAction from landing between the read and the write.
+            using (new ScopeLock(m_lock))
+            {
+              m_synchronization.SetReferences(m_zaldaLorIndex.Value - currentIndex);
+            }
           }
         }
 
-        if(ongoing != null)
+        // A task left running by a kill cannot be disposed
+        if(ongoing != null && ongoing.IsCompleted)
         {
           ongoing.Dispose();
         }
