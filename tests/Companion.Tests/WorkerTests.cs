@@ -182,6 +182,13 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
         Assert.Equal(200, (await Analyze("plates/" + named, "FILE_NAME\nblank_01\n")).GetProperty("code").GetInt32());
         Assert.True(System.IO.File.Exists(worker.Root + "/queue/" + named));
 
+        // Accented sample names arrive whole, with a character split between two reads of the pipe
+        string accented = "20261224_104500_plate7c-zaldalor-samples-masslynx.csv", samples = "FILE_NAME\\n" + new string('é', 200) + "\\n";
+        string request = $"{{\"type\":\"masslynx.analyze\",\"deviceId\":\"LCMS-7\",\"content\":{{\"name\":\"{accented}\",\"sid\":\"lab-user\",\"samples\":\"{samples}\"}}}}";
+        int before = System.Text.Encoding.UTF8.GetByteCount(request[..request.IndexOf('é')]);
+        Assert.Equal(200, (await Ask((256 - before) % 2 == 0 ? " " + request : request)).GetProperty("code").GetInt32());
+        Assert.Equal("FILE_NAME\n" + new string('é', 200) + "\n", System.IO.File.ReadAllText(worker.Root + "/queue/" + accented));
+
         Assert.Equal(400, (await Analyze("plate8.csv", "FILE_NAME\n")).GetProperty("code").GetInt32());
     }
 

@@ -27,10 +27,15 @@ namespace Harmony.Network
         private readonly byte[] m_buffer;
         private readonly StringBuilder m_content;
         private readonly Guid m_serverID;
+        private readonly Decoder m_decoder;
 
         // Public Attributes
         public byte[] Buffer { get { return m_buffer; } }
         public StringBuilder Content { get { return m_content; } }
+        /// <summary>
+        /// Keeps the bytes of a character split between two reads until the rest arrives.
+        /// </summary>
+        public Decoder Decoder { get { return m_decoder; } }
         public Guid ServerID { get { return m_serverID; } }
 
         // Main constructor
@@ -41,6 +46,7 @@ namespace Harmony.Network
             m_buffer = new byte[256];
             m_content = new StringBuilder();
             m_serverID = ID;
+            m_decoder = Encoding.UTF8.GetDecoder();
         }
     }
 
@@ -161,9 +167,11 @@ namespace Harmony.Network
 
         /// <summary>
         /// Holds every live instance, both waiting and connected, keyed by the Guid that the async
-        /// callbacks carry as their state.
+        /// callbacks carry as their state. The callbacks run on I/O threads, so it is only touched
+        /// while locked, and m_disposed, set under the same lock, ends their work.
         /// </summary>
         private readonly Dictionary<Guid, IIPCServer> m_pipes;
+        private bool m_disposed;
         /// <summary>
         /// Number of instances with a pending BeginWaitForConnection. It is incremented when a wait
         /// starts and decremented in OnConnection.
@@ -203,9 +211,12 @@ namespace Harmony.Network
 
             // Only the first instance is created here, so calling Start again returns AAOK and
             // does nothing more; later instances come from connection callbacks.
-            if(m_pipes.Count == 0)
+            lock (m_pipes)
             {
-                result = TryStartNewServer();
+                if(m_pipes.Count == 0)
+                {
+                    result = TryStartNewServer();
+                }
             }
 
             return result;
@@ -240,10 +251,12 @@ namespace Harmony.Network
         public Result SendPayload(Guid ID, string payload)
         {
             Result result = Error.AAERROR_NOT_FOUND;
+            IIPCServer? server;
 
             // ID is the Guid from a payload tuple, and a pipe that has already been removed after
             // a disconnect yields AAERROR_NOT_FOUND. Exceptions from Write are not caught here.
-            if(m_pipes.TryGetValue(ID, out IIPCServer? server) == true)
+            lock (m_pipes) m_pipes.TryGetValue(ID, out server);
+            if(server != null)
             {
                 Logger.DEV($"ABOUT TO SEND TO [{ID}]: [{payload}]");
 
@@ -260,10 +273,13 @@ namespace Harmony.Network
 
         public void Dispose()
         {
+            lock (m_pipes)
             using(new ScopeLock(m_lockQueue))
             {
                 // Every instance, waiting or connected, is closed and disposed; after that the
-                // lock and the counters are disposed.
+                // lock and the counters are disposed. The callbacks these closes complete find
+                // the server disposed and do nothing.
+                m_disposed = true;
                 for(int i = 0; i < m_pipes.Count; ++i)
                 {
                     m_pipes.ElementAt(i).Value.Close();
@@ -333,39 +349,58 @@ namespace Harmony.Network
         /// </summary>
         private void OnConnection(IAsyncResult asyncResult)
         {
-            if(asyncResult.AsyncState != null)
+            lock (m_pipes)
             {
-                Guid classID = (Guid)asyncResult.AsyncState;
+                if (m_disposed) return;
 
-                if(m_pipes.TryGetValue(classID, out IIPCServer? instance))
+                if(asyncResult.AsyncState != null)
                 {
-                    try
-                    {
-                        // EndWaitForConnection throws if the wait failed, and that drops the
-                        // instance from the map so no later callback uses it.
-                        instance.EndWaitForConnection(asyncResult);
+                    Guid classID = (Guid)asyncResult.AsyncState;
 
-                        StartReadProcess(new PipeMessage(classID));
+                    if(m_pipes.TryGetValue(classID, out IIPCServer? instance))
+                    {
+                        try
+                        {
+                            // EndWaitForConnection throws if the wait failed, and that closes the
+                            // instance and drops it from the map so no later callback uses it.
+                            instance.EndWaitForConnection(asyncResult);
+
+                            StartReadProcess(new PipeMessage(classID));
+                        }
+                        catch(Exception except)
+                        {
+                            Logger.ERR($"Failure while finalizing the connection process on Pipe due to exception: {except}");
+
+                            ClosePipe(classID, instance);
+                        }
                     }
-                    catch(Exception except)
+                    else
                     {
-                        Logger.ERR($"Failure while finalizing the connection process on Pipe due to exception: {except}");
-
-                        m_pipes.Remove(classID);
+                        Logger.WRN($"A OnConnection callback was triggered for non-existing server [{classID}]");
                     }
                 }
-                else
-                {
-                    Logger.WRN($"A OnConnection callback was triggered for non-existing server [{classID}]");
-                }
+
+                // Runs for every callback, even a failed one. Another instance is then opened so that
+                // a waiting instance normally exists; at the limit TryStartNewServer returns
+                // AAERROR_ALREADY_EXIST, which is ignored here.
+                m_awaitingClients.Decrement();
+
+                TryStartNewServer();
             }
+        }
 
-            // Runs for every callback, even a failed one. Another instance is then opened so that
-            // a waiting instance normally exists; at the limit TryStartNewServer returns
-            // AAERROR_ALREADY_EXIST, which is ignored here.
-            m_awaitingClients.Decrement();
-
-            TryStartNewServer();
+        /// <summary>
+        /// Closes a broken instance and drops it from the map; a new instance is opened when none
+        /// is waiting, as after a disconnect.
+        /// </summary>
+        private void ClosePipe(Guid ID, IIPCServer instance)
+        {
+            instance.Close(); instance.Dispose();
+            m_pipes.Remove(ID);
+            if (m_awaitingClients.Value == 0)
+            {
+                TryStartNewServer();
+            }
         }
 
         private void StartReadProcess(PipeMessage payload)
@@ -381,6 +416,8 @@ namespace Harmony.Network
                 catch (Exception except)
                 {
                     Logger.ERR($"Failure in starting the Receive process on Pipe due to exception: {except}");
+
+                    ClosePipe(payload.ServerID, instance);
                 }
             }
             else
@@ -395,66 +432,74 @@ namespace Harmony.Network
         /// </summary>
         private void OnReceive(IAsyncResult asyncResult)
         {
-            if(asyncResult.AsyncState != null)
+            lock (m_pipes)
             {
-                PipeMessage payload = (PipeMessage)asyncResult.AsyncState;
+                if (m_disposed) return;
 
-                if (m_pipes.TryGetValue(payload.ServerID, out IIPCServer? instance))
+                if(asyncResult.AsyncState != null)
                 {
-                    try
+                    PipeMessage payload = (PipeMessage)asyncResult.AsyncState;
+
+                    if (m_pipes.TryGetValue(payload.ServerID, out IIPCServer? instance))
                     {
-                        int bytesRead = instance.EndRead(asyncResult);
-
-                        // A read of 0 bytes means the client closed its end.
-                        if (bytesRead > 0)
+                        try
                         {
-                            payload.Content.Append(Encoding.UTF8.GetString(payload.Buffer, 0, bytesRead));
+                            int bytesRead = instance.EndRead(asyncResult);
 
-                            // Example: a 600-byte message arrives as reads of 256, 256 and 88
-                            // bytes, and IsMessageComplete is true only after the third.
-                            if (instance.IsMessageComplete == true)
+                            // A read of 0 bytes means the client closed its end.
+                            if (bytesRead > 0)
                             {
-                                using (new ScopeLock(m_lockQueue))
+                                char[] chars = new char[payload.Decoder.GetCharCount(payload.Buffer, 0, bytesRead, instance.IsMessageComplete)];
+                                payload.Content.Append(chars, 0, payload.Decoder.GetChars(payload.Buffer, 0, bytesRead, chars, 0, instance.IsMessageComplete));
+
+                                // Example: a 600-byte message arrives as reads of 256, 256 and 88
+                                // bytes, and IsMessageComplete is true only after the third.
+                                if (instance.IsMessageComplete == true)
                                 {
-                                    // Trailing NUL characters, such as a terminator sent by the
-                                    // client, are stripped before queuing.
-                                    m_queue.Enqueue((payload.ServerID, payload.Content.ToString().TrimEnd('\0')));
+                                    using (new ScopeLock(m_lockQueue))
+                                    {
+                                        // Trailing NUL characters, such as a terminator sent by the
+                                        // client, are stripped before queuing.
+                                        m_queue.Enqueue((payload.ServerID, payload.Content.ToString().TrimEnd('\0')));
 
-                                    // Cleared so that the same PipeMessage starts the next message
-                                    // empty.
-                                    payload.Content.Clear();
+                                        // Cleared so that the same PipeMessage starts the next message
+                                        // empty.
+                                        payload.Content.Clear();
 
-                                    m_nPayloads.Increment();
+                                        m_nPayloads.Increment();
+                                    }
+                                }
+
+                                StartReadProcess(payload);
+                            }
+                            else
+                            {
+                                instance.Close(); instance.Dispose();
+
+                                m_pipes.Remove(payload.ServerID);
+
+                                // A new instance is opened only when none is waiting, to avoid
+                                // stacking waits. If the limit had been reached, removing this
+                                // instance frees a slot for it.
+                                if (m_awaitingClients.Value == 0)
+                                {
+                                    TryStartNewServer();
                                 }
                             }
-
-                            StartReadProcess(payload);
                         }
-                        else
+                        catch (Exception except)
                         {
-                            instance.Close(); instance.Dispose();
+                            // After an exception, no further read is started for this instance, and it
+                            // is closed to free its slot.
+                            Logger.ERR($"Failure while finalizing the Read process due to exception: {except}");
 
-                            m_pipes.Remove(payload.ServerID);
-
-                            // A new instance is opened only when none is waiting, to avoid
-                            // stacking waits. If the limit had been reached, removing this
-                            // instance frees a slot for it.
-                            if (m_awaitingClients.Value == 0)
-                            {
-                                TryStartNewServer();
-                            }
+                            ClosePipe(payload.ServerID, instance);
                         }
                     }
-                    catch (Exception except)
+                    else
                     {
-                        // After an exception, no further read is started for this instance, and it
-                        // stays in the map.
-                        Logger.ERR($"Failure while finalizing the Read process due to exception: {except}");
+                        Logger.WRN($"Received a 'OnReceive' callback from server [{payload.ServerID}] that doesn't seems to exists ! (is going to be ignored)");
                     }
-                }
-                else
-                {
-                    Logger.WRN($"Received a 'OnReceive' callback from server [{payload.ServerID}] that doesn't seems to exists ! (is going to be ignored)");
                 }
             }
         }
@@ -630,6 +675,7 @@ namespace Harmony.Network
                 // Replies longer than 4096 bytes are assembled from several reads.
                 byte[] buffer = new byte[4096];
                 StringBuilder builder = new StringBuilder();
+                Decoder decoder = Encoding.UTF8.GetDecoder();
 
                 bool timedOut = false; bool closed = false; bool completed = false; bool critical = false;
 
@@ -645,9 +691,10 @@ namespace Harmony.Network
                     {
                         associated_timeout = timeout - (int)m_clockwatch.ElapsedTimeMs;
 
-                        // A negative remainder ends the loop without another read. A remainder of
-                        // 0 still starts a read, but the delay finishes at once.
-                        if (associated_timeout < 0) timedOut = true;
+                        // A negative remainder ends the loop without another read, and closes the
+                        // pipe so the rest of the reply is not taken for the next one. A remainder
+                        // of 0 still starts a read, but the delay finishes at once.
+                        if (associated_timeout < 0) { timedOut = true; m_client.Close(); }
                     }
 
                     if(timedOut == false)
@@ -666,7 +713,8 @@ namespace Harmony.Network
 
                                 if (bytesRead > 0)
                                 {
-                                    builder.Append(Encoding.UTF8.GetString(buffer, 0, bytesRead));
+                                    char[] chars = new char[decoder.GetCharCount(buffer, 0, bytesRead)];
+                                    builder.Append(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
 
                                     // The loop ends only when the last chunk of a message has been
                                     // read.
