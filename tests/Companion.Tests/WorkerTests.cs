@@ -151,7 +151,10 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
     [Fact]
     public async Task WorkerReportsMassLynxStatusFromItsStatusFile()
     {
+        // Read the same on a machine whose culture takes '.' for thousands
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new("de-DE");
         JsonElement status = await Ask("{\"type\":\"masslynx.status\",\"deviceId\":\"LCMS-7\",\"content\":\"lab-user\"}");
+        System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
         Assert.True(status.GetProperty("ready").GetBoolean());
         Assert.Equal("busy", status.GetProperty("device").GetProperty("status").GetString());
         Assert.Equal(0.6, status.GetProperty("device").GetProperty("flowRate").GetDouble());

@@ -132,8 +132,9 @@ namespace               Harmony.Application
         /// </summary>
         public void                         Dispose()
         {
-            // Disposes both the counter and the static singleton holder.
+            // Disposes the counter, the reloading configuration files and the static singleton holder.
             m_updating.Dispose();
+            (m_configuration as IDisposable)?.Dispose();
             m_instance.Dispose();
         }
 
@@ -297,9 +298,14 @@ namespace               Harmony.Application
             // Don't allow reading operation before we reloaded ourselves
             Instance.m_updating.Increment();
             // The counter is raised before writing, so a reader arriving during the write already
-            // waits. Only OnChange lowers it, so if the write fails or no reload follows, reads
-            // return AAERROR_TIMEOUT until a later reload.
-            return Instance.m_cache.CommitChanges();
+            // waits. A failed write lowers it again; otherwise only OnChange lowers it, so if no
+            // reload follows, reads return AAERROR_TIMEOUT until a later reload.
+            Result<_> result                    = Instance.m_cache.CommitChanges();
+            if (result.Err())
+            {
+                Instance.m_updating.Decrement();
+            }
+            return result;
         }
 
 

@@ -3,8 +3,8 @@
  * Teardown methods. ExecuteAsync bootstraps once. It then repeats an iteration in which the main
  * Update runs at the same time as each registered subservice's Update, and it logs failed results
  * without stopping. RegisterSubService adds subservices at runtime to a set that the loop and
- * StopAsync also use under m_lock. StopAsync finalizes the subservices, runs Teardown, stops the
- * loop through the base class and disposes the logger last.
+ * StopAsync also use under m_lock. StopAsync stops the loop through the base class, finalizes the
+ * subservices, runs Teardown and disposes the logger last.
  */
 using System;
 using System.Threading;
@@ -173,14 +173,15 @@ namespace Harmony.Application
 
 
         /// <summary>
-        /// Shutdown order is subservices finalized one at a time while holding m_lock, then
-        /// Teardown, then base.StopAsync, which cancels the stopping token and waits for
-        /// ExecuteAsync; results of Finalize and Teardown are not checked, and the logger goes last
+        /// Shutdown order is base.StopAsync, which cancels the stopping token and waits for
+        /// ExecuteAsync, then subservices finalized one at a time while holding m_lock, then
+        /// Teardown; results of Finalize and Teardown are not checked, and the logger goes last
         /// so earlier steps can still log.
         /// </summary>
         public override async Task StopAsync(CancellationToken cancellationToken)
         {
             Logger.INF("Request to stop the service has been received");
+            await base.StopAsync(cancellationToken);
 
             // We teardown all subservices
             using (new ScopeLock(m_lock))
@@ -194,8 +195,6 @@ namespace Harmony.Application
 
             Logger.DBG("Teardown of the service...");
             await Teardown();
-
-            await base.StopAsync(cancellationToken);
 
             Logger.DBG("Disposing of the Logger instance... (this should be the last log ever !)");
             Logger.Instance.Dispose();

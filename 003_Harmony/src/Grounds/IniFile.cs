@@ -119,9 +119,10 @@ public sealed class IniFile
         {
             try
             {
-                // The stored string is converted to T, for example "42" to the int 42. A failed
+                // The stored string is converted to T, for example "42" to the int 42 and "0.6" to
+                // 0.6 whatever the machine's culture. A failed
                 // conversion is reported as an invalid parameter rather than as not found.
-                result = (T)Convert.ChangeType(value, typeof(T));
+                result = (T)Convert.ChangeType(value, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {

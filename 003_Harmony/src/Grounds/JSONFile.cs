@@ -143,9 +143,9 @@ public class JSONFile
 
                     if (found == true)
                     {
-                        /* Check if the resulting node at that index exist, otherwise make the value a JSON object, note that by design of making the array,
+                        /* Check if the resulting node at that index is a JSON object, otherwise make the value one, note that by design of making the array,
                          * this part can only happen iff the array was already big enough */
-                        if (current[index] == null)
+                        if (current[index] is not JsonObject)
                         {
                             if (createIfMissing == true)
                             {
@@ -452,12 +452,12 @@ public class JSONFile
 
     /// <summary>
     /// Reads the array at path, or, for an indexed last segment, the nested array stored at that
-    /// index, and converts it with LoadArray. A non-array at that place gives
-    /// AAERROR_INVALID_PARAM. Only the plain-key branch logs errors.
+    /// index, and converts it with LoadArray. A missing parent gives AAERROR_NOT_FOUND, and a
+    /// non-array at that place gives AAERROR_INVALID_PARAM. Only the plain-key branch logs errors.
     /// </summary>
     public Result<List<T>> GetArray<T>(string path)
     {
-        Result<List<T>> output = Error.AAOK;
+        Result<List<T>> output = Error.AAERROR_NOT_FOUND;
         JsonNode? node = NavigateTo(path, false, out string key, out Match match);
 
         if (node != null)

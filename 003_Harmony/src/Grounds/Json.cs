@@ -133,8 +133,9 @@ public class DynamicConverter<T> : JsonConverter<T> where T : JSON
 {
     /// <summary>
     /// Built once per closed converter type on first use, keyed by discriminator property name,
-    /// then discriminator value, then concrete type. Two subtypes that share a property and value
-    /// make ToDictionary throw during this initialization.
+    /// then discriminator value, then concrete type. Only a type's own tag counts, not one it
+    /// inherits; two subtypes that declare the same property and value make ToDictionary throw
+    /// during this initialization.
     /// </summary>
     private static readonly Dictionary<string, Dictionary<string, Type>> m_mappings = LoadMappings();
 
@@ -143,7 +144,7 @@ public class DynamicConverter<T> : JsonConverter<T> where T : JSON
         return AppDomain.CurrentDomain.GetAssemblies()
                                       .SelectMany(assembly => assembly.GetTypes())
                                       .Where(target => typeof(T).IsAssignableFrom(target) && !target.IsAbstract)
-                                      .Select(target => new { Type = target, Attr = target.GetCustomAttribute<JSONSubtype>() })
+                                      .Select(target => new { Type = target, Attr = target.GetCustomAttribute<JSONSubtype>(false) })
                                       .Where(target => target.Attr != null)
                                       .GroupBy(target => target.Attr!.Property)
                                       .ToDictionary(data => data.Key, 
@@ -171,6 +172,7 @@ public class DynamicConverter<T> : JsonConverter<T> where T : JSON
             {
                 if (property.GetString() is string subtype && m_mappings.ElementAt(i).Value.TryGetValue(subtype, out var target))
                 {
+                    ApplyNestedConverters(target, copy);
                     value = (T?)JsonSerializer.Deserialize(root.GetRawText(), target, copy);
                     deserialized = true;
                 }
@@ -195,10 +197,15 @@ public class DynamicConverter<T> : JsonConverter<T> where T : JSON
     /// <summary>
     /// Looks at list, array and other class properties. A converter is added when the property or
     /// element type carries JSONSubtype or UseDynamicConversion, and at most one is added per
-    /// converter type.
+    /// converter type. Each type is walked once, so a type that refers back to itself ends the walk.
     /// </summary>
-    public static void ApplyNestedConverters(Type type, JsonSerializerOptions options)
+    public static void ApplyNestedConverters(Type type, JsonSerializerOptions options, HashSet<Type>? walked = null)
     {
+        walked ??= new HashSet<Type>();
+        if (!walked.Add(type))
+        {
+            return;
+        }
         var properties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
         foreach (var property in properties)
         {
@@ -243,7 +250,7 @@ public class DynamicConverter<T> : JsonConverter<T> where T : JSON
                 }
                 // Recurses into class properties whether they are marked or not, but never into
                 // list or array element types.
-                ApplyNestedConverters(property_type, options);
+                ApplyNestedConverters(property_type, options, walked);
             }
         }
     }

@@ -93,9 +93,9 @@ namespace Harmony.Grounds
         /// Atomically updates the internal counter with the input value, this procedure also handles the state switching behavior
         /// in order to keep a coherent state
         /// </summary>
-        /// <param name="change">Input to add to the counter</param>
+        /// <param name="change">Input to add to the counter, or its new value when absolute</param>
         /// <returns>Returns the counter's value after increment</returns>
-        private int UpdateCounter(int change)
+        private int UpdateCounter(int change, bool absolute = false)
         {
             int retval;
             // Adding and gate switching happen under one lock so a concurrent change cannot leave
@@ -103,7 +103,7 @@ namespace Harmony.Grounds
             using (new ScopeLock(m_lockInternal))
             {
                 /* Atomically increment the counter and switch the blocks (if required) */
-                m_counter += change;
+                m_counter = absolute ? change : m_counter + change;
                 if (m_counter == 0)
                 {
                     // TryLock(0) closes the positive gate without blocking and simply fails if it
@@ -217,9 +217,9 @@ namespace Harmony.Grounds
         /// <returns>The new value of the references</returns>
         public int SetReferences(int value)
         {
-            // Applies the difference from the current value, so going from 3 to 0 calls
-            // UpdateCounter(-3).
-            return UpdateCounter(value - Value);
+            // Set under the same lock as the other changes, so a concurrent change cannot make it
+            // land elsewhere.
+            return UpdateCounter(value, absolute: true);
         }
     }
 }

@@ -98,7 +98,7 @@ public abstract class Runnable: IDisposable
     {
         using (ScopeLock consistent = new ScopeLock(m_consistencyLock))
         {
-            if (false == m_threadLock.IsLocked()) // This instance is ready to start again if not running already
+            if (false == m_threadLock.IsLocked() && false == m_performedLock.IsLocked()) // This instance is ready to start again if not running or starting already
             {
                 if (m_killLock.IsLocked())  //What if we're being canceled internally or by another thread here ?    
                     m_killLock.Unlock();    //first thing we do is to take back control over our killing
@@ -131,9 +131,9 @@ public abstract class Runnable: IDisposable
         //try to acquire the singleThreadManipulation Locks
         using (ScopeLock consistent = new ScopeLock(m_consistencyLock))
         {
-            // Only a running thread is joined, and the consistency lock keeps Run from replacing
-            // m_thread while this waits.
-            if (IsRunning())
+            // Only a started thread is joined, even one that has not taken the running lock yet,
+            // and the consistency lock keeps Run from replacing m_thread while this waits.
+            if (m_thread.IsAlive)
                 m_thread.Join();
         }
     }

@@ -398,7 +398,8 @@ namespace Harmony.Grounds
                 using (new ScopeLock(m_lock))
                 {
                     File logfile = new File(m_path!);
-                    if (logfile.Exists() == true)
+                    // Another writer may have rotated while this one waited for the lock
+                    if (m_currentDay != DateTime.Now.DayOfYear && logfile.Exists() == true)
                     {
                         /* Retrieve the directory of the current logfile */
                         Result<Folder> logfolder = logfile.Dirname();

@@ -4,7 +4,7 @@
  * watcher, and adds a Callback to the folder's set. The watcher raises FileCreated or FileDeleted
  * for file name changes anywhere in that folder. Those handlers look the folder up again and offer
  * the event to every Callback registered there, and each Callback fires only for its own file. All
- * three paths share m_watchers, and Dispose stops every watcher and empties it.
+ * three paths share m_watchers under its lock, and Dispose stops every watcher and empties it.
  */
 using System;
 using System.Collections.Generic;
@@ -41,12 +41,15 @@ namespace            Harmony.Grounds.FileSystem
         /// </summary>
         public void                             Dispose()
         {
-            foreach ((FileSystemWatcher watcher, var _) in m_watchers.Values)
+            lock (m_watchers)
             {
-                watcher.Dispose();
-            }
+                foreach ((FileSystemWatcher watcher, var _) in m_watchers.Values)
+                {
+                    watcher.Dispose();
+                }
 
-            m_watchers.Clear();
+                m_watchers.Clear();
+            }
         }
 
 
@@ -75,35 +78,38 @@ namespace            Harmony.Grounds.FileSystem
             return target.Dirname().Match(
                         parent =>
                         {
-                            if (m_watchers.TryGetValue(parent, out var callbacksPair))
+                            lock (m_watchers)
                             {
-                                // Callback has no equality override, so the set compares by
-                                // reference: calling WatchFile twice for the same file keeps both
-                                // entries, and both fire.
-                                callbacksPair.notifications.Add(new Callback(target, OnCreate, OnDelete));
-                            }
-                            else
-                            {
-                                var watcher             = new FileSystemWatcher(parent.Path);
-                                var notifications       = new HashSet<Callback>
+                                if (m_watchers.TryGetValue(parent, out var callbacksPair))
                                 {
-                                    new Callback(target, OnCreate, OnDelete)
-                                };
-                                // FileName limits notifications to file name changes, which covers
-                                // the creation and deletion events subscribed below.
-                                watcher.NotifyFilter    = NotifyFilters.FileName;
-                                watcher.Created         += FileCreated;
-                                watcher.Deleted         += FileDeleted;
-                                // Events start flowing only once this is set, after both handlers
-                                // are attached.
-                                watcher.EnableRaisingEvents = true;
+                                    // Callback has no equality override, so the set compares by
+                                    // reference: calling WatchFile twice for the same file keeps both
+                                    // entries, and both fire.
+                                    callbacksPair.notifications.Add(new Callback(target, OnCreate, OnDelete));
+                                }
+                                else
+                                {
+                                    var watcher             = new FileSystemWatcher(parent.Path);
+                                    var notifications       = new HashSet<Callback>
+                                    {
+                                        new Callback(target, OnCreate, OnDelete)
+                                    };
+                                    // FileName limits notifications to file name changes, which covers
+                                    // the creation and deletion events subscribed below.
+                                    watcher.NotifyFilter    = NotifyFilters.FileName;
+                                    watcher.Created         += FileCreated;
+                                    watcher.Deleted         += FileDeleted;
+                                    // Events start flowing only once this is set, after both handlers
+                                    // are attached.
+                                    watcher.EnableRaisingEvents = true;
 
-                                m_watchers.Add(parent, (watcher, notifications));
+                                    m_watchers.Add(parent, (watcher, notifications));
+                                }
+
+                                Logger.INF($"New file watcher now listening on directory [{parent}] " +
+                                        $"(file {target})");
+                                return Error.AAOK;
                             }
-
-                            Logger.INF($"New file watcher now listening on directory [{parent}] " +
-                                    $"(file {target})");
-                            return Error.AAOK;
                         },
                         error => error);
         }
@@ -119,22 +125,25 @@ namespace            Harmony.Grounds.FileSystem
 
             if (maybeParentFolder.Ok())
             {
-                if (m_watchers.TryGetValue(maybeParentFolder.Value, out (FileSystemWatcher watcher,
-                                        HashSet<Callback> notifications) watchers))
+                lock (m_watchers)
                 {
-                    // Every callback of the folder is offered the event; with a watch on
-                    // /data/app/a.txt, creating b.txt reaches that Callback, which compares the
-                    // paths and stays silent.
-                    foreach (var callback in watchers.notifications)
+                    if (m_watchers.TryGetValue(maybeParentFolder.Value, out (FileSystemWatcher watcher,
+                                            HashSet<Callback> notifications) watchers))
                     {
-                        callback.CallbackCreate(target);
+                        // Every callback of the folder is offered the event; with a watch on
+                        // /data/app/a.txt, creating b.txt reaches that Callback, which compares the
+                        // paths and stays silent.
+                        foreach (var callback in watchers.notifications)
+                        {
+                            callback.CallbackCreate(target);
+                        }
                     }
-                }
-                else
-                {
-                    Logger.ERR($"For some reasons, the file [{target}] got modified but the notification isn't attached to " +
-                                "any watcher ! (this should never happen)");
-                    return;
+                    else
+                    {
+                        Logger.ERR($"For some reasons, the file [{target}] got modified but the notification isn't attached to " +
+                                    "any watcher ! (this should never happen)");
+                        return;
+                    }
                 }
             }
             else
@@ -154,19 +163,22 @@ namespace            Harmony.Grounds.FileSystem
 
             if (maybeParentFolder.Ok())
             {
-                if (m_watchers.TryGetValue(maybeParentFolder.Value, out (FileSystemWatcher watcher,
-                                        HashSet<Callback> notifications) watchers))
+                lock (m_watchers)
                 {
-                    foreach (var callback in watchers.notifications)
+                    if (m_watchers.TryGetValue(maybeParentFolder.Value, out (FileSystemWatcher watcher,
+                                            HashSet<Callback> notifications) watchers))
                     {
-                        callback.CallbackDelete(target);
+                        foreach (var callback in watchers.notifications)
+                        {
+                            callback.CallbackDelete(target);
+                        }
                     }
-                }
-                else
-                {
-                    Logger.ERR($"For some reasons, the file [{target}] got modified but the notification isn't attached to any " +
-                                "watcher ! (this should never happen)");
-                    return;
+                    else
+                    {
+                        Logger.ERR($"For some reasons, the file [{target}] got modified but the notification isn't attached to any " +
+                                    "watcher ! (this should never happen)");
+                        return;
+                    }
                 }
             }
             else

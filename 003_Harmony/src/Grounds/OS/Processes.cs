@@ -29,6 +29,8 @@ public static class Processes {
             if (processes[idx]!.ProcessName.Equals(name, StringComparison.OrdinalIgnoreCase))
                 target = processes[idx];
         }
+        foreach (Process? other in processes)
+            if (other != target) other?.Dispose();
         return target;
     }
 
@@ -53,21 +55,28 @@ public static class Processes {
         
         var process = GetProcess(name);
         if (null != process) {
-            // The result is the folder holding the main module's file, so a process running
-            // C:\Tools\app.exe gives C:\Tools.
-            var module = process!.MainModule;
-            if (null != module) {
-                File executable = new File(module.FileName);
-                output = executable.Dirname(); //can either be OK or an error, ERROR_NOT_RESOLVED for example
-                if (output.Ok()) {
-                    Logger.DEV($"Application[{name}] has been found with executable path [{output.Value}]");
+            // The main module of an elevated or other user's process cannot be read
+            try {
+                // The result is the folder holding the main module's file, so a process running
+                // C:\Tools\app.exe gives C:\Tools.
+                var module = process!.MainModule;
+                if (null != module) {
+                    File executable = new File(module.FileName);
+                    output = executable.Dirname(); //can either be OK or an error, ERROR_NOT_RESOLVED for example
+                    if (output.Ok()) {
+                        Logger.DEV($"Application[{name}] has been found with executable path [{output.Value}]");
+                    }
+                } else {
+                    // A process without a main module gives the generic error, which is then logged
+                    // like a failed Dirname.
+                    output = Error.AAERROR;
                 }
-            } else {
-                // A process without a main module gives the generic error, which is then logged
-                // like a failed Dirname.
-                output = Error.AAERROR;
+                module?.Dispose();
             }
-            module?.Dispose();
+            catch (Exception exception) {
+                Logger.ERR($"Failure in reading the main module of the process [{name}] due to exception: {exception}");
+                output = Error.AAERROR_EXCEPTION;
+            }
             if (output.Err()) {
                 Logger.ERR($"Failure while retrieving the executable path of the process [{name}] (despite being found on the system), the procedure returned\r\nthe following result: {output}");
             }
@@ -116,7 +125,8 @@ public static class Processes {
                     {
                         // Only the first owner is looked up, against the local machine's account
                         // context, and its SID is returned as a string.
-                        using(var user = UserPrincipal.FindByIdentity(new PrincipalContext(ContextType.Machine), owners[0])) {
+                        using(var context = new PrincipalContext(ContextType.Machine))
+                        using(var user = UserPrincipal.FindByIdentity(context, owners[0])) {
                             if (null != user && null != user.Sid) {
                                 output = user.Sid.Value;
                                 Logger.DBG($"For process [{name}], we found [{owners.Count}] " +
@@ -216,6 +226,8 @@ public static class Processes {
         for (int idx = 0; output.Ok() && idx < processes.Length; output = Stop(processes[idx], gracefulTimeout), ++idx) {
             Logger.DBG($"Now killing process #{idx} for target [{name}]");
         }
+        foreach (Process process in processes)
+            process.Dispose();
 
         return output;
     }
