@@ -48,7 +48,7 @@ namespace Companion
             m_data = null;
             m_error = null;
 
-            if (reply is Error failure)
+            if (reply is Error failure && failure.Code != 200)
             {
                 m_error = failure;
             }
@@ -146,7 +146,7 @@ namespace Companion
         // Declaring this member in such funct,on enables lazy instantiation of "WebAPI"
         private static readonly SingletonInstance<WebAPI> m_instance = new SingletonInstance<WebAPI>(() => new WebAPI());
         private WebApplication? m_webAPI;
-        private readonly CancellationTokenSource m_cancellationToken;
+        private CancellationTokenSource m_cancellationToken;
         private readonly PipeClient m_ipcClient;
         private readonly Factory m_factory;
         private string m_URI;
@@ -298,6 +298,9 @@ namespace Companion
                 await m_webAPI.StopAsync();
                 await m_webAPI.DisposeAsync();
                 m_webAPI = null;
+                // A later Start runs under a token not yet cancelled
+                m_cancellationToken.Dispose();
+                m_cancellationToken = new CancellationTokenSource();
             }
         }
 

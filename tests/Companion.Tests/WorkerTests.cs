@@ -221,6 +221,37 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
     }
 
     [Fact]
+    public async Task WebApiRestartsARunningMassLynx()
+    {
+        await OpenWebApi();
+        ApiKey key = SecretManager.Instance.CreateNewKey("restart-client").Value;
+        using (Registry app = new(@"SOFTWARE\ZaldaLor\Masslynx"))
+        {
+            app.Create();
+            app.Write("MasslynxExecutableName", "MLynxT");
+        }
+        System.IO.File.Copy("/bin/sleep", worker.MassLynx + "/MLynxT", true);
+        System.IO.File.WriteAllText(worker.MassLynx + "/MLynxT.exe", "#!/bin/sh\nexec \"${0%.exe}\" 60\n");
+        System.IO.File.SetUnixFileMode(worker.MassLynx + "/MLynxT.exe", System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserExecute);
+        using System.Diagnostics.Process running = System.Diagnostics.Process.Start(worker.MassLynx + "/MLynxT", "60");
+        try
+        {
+            Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/api/masslynx/restart", key, new StringContent("{\"target\":\"masslynx\"}"))).StatusCode);
+            Assert.True(running.HasExited);
+            for (int attempt = 0; attempt < 50 && !Processes.IsRunning("MLynxT"); ++attempt)
+            {
+                await Task.Delay(100);
+            }
+            Assert.True(Processes.IsRunning("MLynxT"));
+        }
+        finally
+        {
+            Processes.Stop("MLynxT", 0);
+            SecretManager.Instance.RevokeKey("restart-client");
+        }
+    }
+
+    [Fact]
     public async Task ResetOnTheDesktopAppsExitAbortsAutoLynxAndLaterAnalysesStillQueue()
     {
         await OpenWebApi();
@@ -252,14 +283,17 @@ public class WorkerTests(RunningWorker worker) : IClassFixture<RunningWorker>
         window.Show();
         Click(window, "Create new API key");
         Window creation = window.OwnedWindows.Single();
-        creation.GetVisualDescendants().OfType<TextBox>().First().Text = "ui-client";
+        creation.GetVisualDescendants().OfType<TextBox>().First().Text = "[lab] ui-client";
         Click(creation, "Create API key");
         string[] shown = creation.GetVisualDescendants().OfType<TextBox>().Select(box => box.Text ?? string.Empty).ToArray();
         Assert.True(SecretManager.Instance.CheckIsAuthorized(shown[0], shown[1]).Ok());
         Click(creation, "Close");
 
         Click(window, "Revoke");
-        Click(window.OwnedWindows.Single(), "Yes");
+        Window confirmation = window.OwnedWindows.Single();
+        // A bracket in the key's name leaves the rest of the message shown
+        Assert.EndsWith("prevented to communicate with the API.", confirmation.GetVisualDescendants().OfType<Companion.UI.Component.FormattedString>().Single().Inlines!.Text);
+        Click(confirmation, "Yes");
         Assert.Equal(Error.AAERROR_INVALID_PARAM, SecretManager.Instance.CheckIsAuthorized(shown[0], shown[1]).Error);
     }
 

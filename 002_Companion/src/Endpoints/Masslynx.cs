@@ -177,13 +177,13 @@ namespace Companion.Endpoints {
                         // Both keys must be read. If either read fails, restarted keeps that error
                         // and the reply is 400.
                         if (ApplicationRegistry.Instance.ReadMultiple<string>(["MasslynxFolder", "MasslynxExecutableName"]).TryUnpack(out processData, out restarted)) {
-                            // For MassLynx, a running process is only stopped, and a stopped one
-                            // is started from folder + "\" + name + ".exe" with an empty second
-                            // argument. One call therefore switches it between running and
-                            // stopped.
+                            // For MassLynx, a running process is stopped first, then it is started
+                            // from folder + "\" + name + ".exe" with an empty second argument. A
+                            // failed stop keeps its error and starts nothing.
                             if (Processes.IsRunning(processData["MasslynxExecutableName"])) {
                                 restarted = Processes.Stop(processData["MasslynxExecutableName"], 1000);
-                            } else {
+                            }
+                            if (restarted.Ok()) {
                                 restarted = Processes.Start(processData["MasslynxFolder"] + @"\" + processData["MasslynxExecutableName"] + ".exe", string.Empty);
                             }
                         }
@@ -292,13 +292,11 @@ namespace Companion.Endpoints {
                     // without a SID the request ends here.
                     if (GetRegistrySID().TryUnpack(out sid, out restarted)
                         && GetEndpointValue<string>(context, "deviceID").TryUnpack(out deviceID, out restarted)) { 
-                            // A missing header passes its error through, and a header without a
-                            // filename parameter yields AAERROR_NOT_FOUND. Parse throws on a
-                            // malformed header value.
+                            // A missing header passes its error through, and a malformed header
+                            // or one without a filename parameter yields AAERROR_NOT_FOUND.
                             Result<string> checkFileName = ReadHeader(context, HeaderNames.ContentDisposition).Match(content => {
                             Result<string> fileName = Error.AAERROR_NOT_FOUND;
-                            ContentDispositionHeaderValue header = ContentDispositionHeaderValue.Parse(content);
-                            if (header.FileName.HasValue) {
+                            if (ContentDispositionHeaderValue.TryParse(content, out ContentDispositionHeaderValue? header) && header.FileName.HasValue) {
                                 fileName = header.FileName.Value;
                             }
                             return fileName;

@@ -87,7 +87,7 @@ namespace Companion.SharedErrors
 
         public static Error BadRequest => new Error
         {
-            Code = 500,
+            Code = 400,
             Message = "Invalid request. The Web API received an invalid request or parameters",
             Details = "The MassLynx Web API received an invalid request or incorrect parameters."
         };

@@ -289,12 +289,13 @@ namespace Companion.UI
         /// Writes m_endpoint to this window's clipboard and relabels the sender button; it does
         /// nothing when there is no clipboard or the sender is not a Button.
         /// </summary>
-        private void CopyEndpointToClipboard(object sender, RoutedEventArgs arguments)
+        [AsyncVoidMethod]
+        private async void CopyEndpointToClipboard(object sender, RoutedEventArgs arguments)
         {
             var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
             if (clipboard is not null && sender is Button button)
             {
-                clipboard.SetTextAsync(m_endpoint).Wait();
+                await clipboard.SetTextAsync(m_endpoint);
                 button.Content = "Copied !";
             }
         }
@@ -302,8 +303,8 @@ namespace Companion.UI
         /// <summary>
         /// Builds a folder named logs_&lt;date&gt; in the shared folder, copies today's app log
         /// into it, adds up to seven earlier days, asks the service to add its own logs there, and
-        /// then zips the folder to the desktop. Each failure is logged and skips every step after
-        /// it.
+        /// then zips the folder to the desktop. Each failure is logged; an earlier day's log that
+        /// fails is left out, and any other failure skips every step after it.
         /// </summary>
         private async Task PerformLogfileGeneration()
         {
@@ -354,7 +355,11 @@ namespace Companion.UI
                             targetf = new FS.File(target.Path + "/" + sourcef.Basename().UnpackOr(olderTimestamp + "_app.log") + ".gz");
                             // A plain older log is written straight to .gz, so the archive step
                             // does not need to recompress it.
-                            sourcef.Compress(targetf, false);
+                            result = sourcef.Compress(targetf, false);
+                            if (result.Err())
+                            {
+                                Logger.ERR($"Failure in compressing the logfile [{sourcef.Path}] into [{targetf.Path}]: {result}");
+                            }
                         }
                         else
                         {
@@ -364,7 +369,11 @@ namespace Companion.UI
                             if (sourcef.Exists())
                             {
                                 targetf = new FS.File(target.Path + "/" + sourcef.Basename().UnpackOr(olderTimestamp + "_app.log") + ".gz");
-                                sourcef.Copy(targetf);
+                                result = sourcef.Copy(targetf);
+                                if (result.Err())
+                                {
+                                    Logger.ERR($"Failure in copying the logfile [{sourcef.Path}] into [{targetf.Path}]: {result}");
+                                }
                             }
                         }
                     }
@@ -482,11 +491,15 @@ namespace Companion.UI
 
         private void OnKeyChange(ApiKey key)
         {
-            // A key with no cell in m_timestamps, meaning it was never shown here, is ignored.
-            if (m_timestamps.TryGetValue(key.Name, out var row))
+            // A key with no cell in m_timestamps, meaning it was never shown here, is ignored. The
+            // cells are looked up on the UI thread, where ShowKey adds them.
+            Dispatcher.UIThread.Post(() =>
             {
-                Dispatcher.UIThread.Post(() => { row.Text = key.LastUsageTimestamp; });
-            }
+                if (m_timestamps.TryGetValue(key.Name, out var row))
+                {
+                    row.Text = key.LastUsageTimestamp;
+                }
+            });
         }
 
         private void OnKeyCreated(ApiKey key)

@@ -25,15 +25,16 @@ namespace Companion.UI.Component
             MaxWidth = 100.0;
         }
 
-        private void OnClick(object? sender, RoutedEventArgs arguments)
+        [Harmony.Grounds.Tools.AsyncVoidMethod]
+        private async void OnClick(object? sender, RoutedEventArgs arguments)
         {
             var topLevel = TopLevel.GetTopLevel(this);
 
             if (topLevel?.Clipboard is var clip && clip != null && ContentToCopy != null) 
             {
-                // The clipboard write is waited on synchronously before the icon and label change
-                // to the copied state.
-                clip.SetTextAsync(ContentToCopy).Wait();
+                // The clipboard write is awaited before the icon and label change to the copied
+                // state.
+                await clip.SetTextAsync(ContentToCopy);
                 m_icon.IsVisible = false;
                 m_content.Text = "Copied !";
             }

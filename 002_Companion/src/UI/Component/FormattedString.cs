@@ -66,6 +66,10 @@ namespace Companion.UI.Component
             if (start < content.Length)
                 currentElement.Add(new Run(content.Substring(start)));
 
+            // A tag still open at the end closes there, so its text is kept
+            while (stack.Count > 0)
+                ParseClosingTag(stack.Peek().tagName, stack, ref currentElement);
+
             if (Inlines is not null)
             {
                 foreach (Inline inline in parsedInlines)
