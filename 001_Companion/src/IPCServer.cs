@@ -8,7 +8,7 @@ public class IPCServer : Runnable
     private readonly PipeServer m_ipcServer;
     private readonly Factory m_factory;
 
-    private readonly Dictionary<string, Action<Guid, object?>> m_APIHandler;
+    private readonly Dictionary<string, Action<Guid, object?>> m_handles;
 
 #nullable disable
     public PipeServer Server => m_ipcServer;
@@ -20,7 +20,7 @@ public class IPCServer : Runnable
         m_factory.RegisterImplementation<IIPCServer, NamedPipeServer>(_ => true);
 
         m_ipcServer = new PipeServer(m_factory, "companion-worker", 10, true);
-        m_APIHandler = new Dictionary<string, Action<Guid, object?>>
+        m_handles = new Dictionary<string, Action<Guid, object?>>
         {
             { "status", HandleGetStatus },
             { "dumpLogfiles", HandleDumpLogfiles }
@@ -44,9 +44,9 @@ public class IPCServer : Runnable
         for (int i = 0; result.Ok() && i < handlers.Count; ++i)
         {
             KeyValuePair<string, Action<Guid, object?>> handleData = handlers.ElementAt(i);
-            if (!m_APIHandler.ContainsKey(handleData.Key))
+            if (!m_handles.ContainsKey(handleData.Key))
             {
-                m_APIHandler[handleData.Key] = handleData.Value;
+                m_handles[handleData.Key] = handleData.Value;
             }
             else
             {
@@ -142,7 +142,7 @@ public class IPCServer : Runnable
         string key = incoming.Type;
         if (!string.IsNullOrEmpty(incoming.DeviceId)) key += $".{incoming.DeviceId}";
 
-        if (m_APIHandler.TryGetValue(key, out Action<Guid, object?>? value))
+        if (m_handles.TryGetValue(key, out Action<Guid, object?>? value))
         {
             value(ID, incoming.Content);
             return;

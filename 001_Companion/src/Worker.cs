@@ -99,23 +99,23 @@ public sealed class Worker : Service, IDisposable
         Logger.DBG("Application is warming up");
 
         Result result;
-        List<File> authenticationToken = [];
+        List<File> authenticationTokens = [];
 
         Folder tokenFolder = new(WorkingFolder.Path + "/tokens");
         tokenFolder.Create();
-        if (tokenFolder.GetFiles("*.xml").TryUnpack(ref authenticationToken, out result))
+        if (tokenFolder.GetFiles("*.xml").TryUnpack(ref authenticationTokens, out result))
         {
             // Instantiate a client for each token found
             // and register it as a sub-service; a client that fails does not keep the others from starting.
 
-            for (int i = 0; i < authenticationToken.Count; ++i)
+            for (int i = 0; i < authenticationTokens.Count; ++i)
             {
                 ZaldaLor.Payloads.AuthenticationToken token = new();
-                if (JSON.Read<ZaldaLor.Payloads.AuthenticationToken>(authenticationToken[i]).TryUnpack(ref token, out result))
+                if (JSON.Read<ZaldaLor.Payloads.AuthenticationToken>(authenticationTokens[i]).TryUnpack(ref token, out result))
                 {
                     result = await InstantiateSubService(token);
                 }
-                if (result.Err()) Logger.ERR($"Failure while starting up the ZaldaLor client of [{authenticationToken[i].Path}], the procedure returned the following result: {result}");
+                if (result.Err()) Logger.ERR($"Failure while starting up the ZaldaLor client of [{authenticationTokens[i].Path}], the procedure returned the following result: {result}");
             }
 
             result = InstantiateWebAPIHandler("MassLynx");

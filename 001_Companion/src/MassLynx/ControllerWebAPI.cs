@@ -169,10 +169,10 @@ namespace Companion.MassLynx
                 Dictionary<string, string> parameters = [];
                 if (m_autolynxSettings.ReadMultiple<string>(["StatusFile", "AbortFile"]).TryUnpack(ref parameters, ref result))
                 {
-                    File sampligFile = new(parameters["StatusFile"]);
+                    File samplingFile = new(parameters["StatusFile"]);
                     File abortFile = new(parameters["AbortFile"]);
 
-                    result = (sampligFile, abortFile);
+                    result = (samplingFile, abortFile);
                 }
             }
 
@@ -352,28 +352,28 @@ namespace Companion.MassLynx
 
                     if ((result = masslynxSettings.Parse(false, true)).Ok())
                     {
-                        string freqValue = string.Empty;
-                        if (masslynxSettings.GetValue<string>("GlobalEntry", "UpdateStatus").TryUnpack(ref freqValue, ref result))
+                        string settingValue = string.Empty;
+                        if (masslynxSettings.GetValue<string>("GlobalEntry", "UpdateStatus").TryUnpack(ref settingValue, ref result))
                         {
                             // UpdateStatus must be exactly "1"; any other value disables both
                             // Ready and the status-file parsing.
-                            bool isUpdateEnabled = (freqValue == "1");
+                            bool isUpdateEnabled = (settingValue == "1");
                             payload.Ready = isUpdateEnabled && Processes.IsRunning(parameters["MasslynxExecutableName"]);
 
-                            // freqValue is reused here to hold the status file path. When updates
+                            // settingValue is reused here to hold the status file path. When updates
                             // are disabled this read is skipped and result keeps the earlier
                             // success, so control reaches the warning branch, not the error
                             // branch.
-                            if (isUpdateEnabled && masslynxSettings.GetValue<string>("GlobalEntry", "StatusFileName").TryUnpack(ref freqValue, ref result))
+                            if (isUpdateEnabled && masslynxSettings.GetValue<string>("GlobalEntry", "StatusFileName").TryUnpack(ref settingValue, ref result))
                             {
-                                File statusIni = new(freqValue);
+                                File statusIni = new(settingValue);
                                 if (statusIni.Exists())
                                 {
                                     result = ParseStatusFile(new IniFile(statusIni), ref payload);
                                 }
                                 else
                                 {
-                                    Logger.ERR($"Status.ini file at path [{freqValue}] doesn't exist");
+                                    Logger.ERR($"Status.ini file at path [{settingValue}] doesn't exist");
                                     // A configured but absent status file is reported as
                                     // AAERROR_NOT_FOUND, and the device fields stay untouched.
                                     result = Error.AAERROR_NOT_FOUND;
@@ -551,8 +551,8 @@ namespace Companion.MassLynx
                         // Group 1 must be eight digits, an underscore and six digits, matching the
                         // yyyyMMdd_HHmmss format parsed below; group 2 is the free text before the
                         // fixed suffix. The five-second timeout bounds regex matching time.
-                        Regex asynchroneExecution = new(@"(\d+_\d+)_(.*)?-zaldalor-samples-masslynx.csv", RegexOptions.None, TimeSpan.FromSeconds(5));
-                        var match = asynchroneExecution.Match(batchFilename);
+                        Regex batchFilenamePattern = new(@"(\d+_\d+)_(.*)?-zaldalor-samples-masslynx.csv", RegexOptions.None, TimeSpan.FromSeconds(5));
+                        var match = batchFilenamePattern.Match(batchFilename);
                         if(match.Groups.Count > 2)
                         {
                             // The parsed timestamp dates the history entry; an unparseable

@@ -37,7 +37,7 @@ namespace Companion.MassLynx
         public override void BuildSteps(ZaldaLor.Client client)
         {
             // We add a step only if the client is controller one
-            if (client is ControllerZaldalor md)
+            if (client is ControllerZaldalor controller)
             {
                 // Index is 1-based: with two steps already in Steps, this one gets 3.
                 Steps.Add(new TriggerStep() { Type = "startMassLynxAnalysis", EstimatedTime = 30, Index = Steps.Count + 1, Handler = client });
@@ -67,9 +67,9 @@ namespace Companion.MassLynx
         {
             // This stays the returned result when the pause wait fails or the token is cancelled,
             // in which case nothing is enqueued.
-            Result<_> aaa = Error.AAERROR;
+            Result<_> result = Error.AAERROR;
 
-            if (Handler is ControllerZaldalor md)
+            if (Handler is ControllerZaldalor controller)
             {
                 if (pausedToken.TryWaitZero() && !token.IsCancellationRequested)
                 {
@@ -77,15 +77,15 @@ namespace Companion.MassLynx
                     File batchToStart = new File(@"C:\automatizationTest2.spl");//the folder will depend of the installation of MassLynx
                     // The assignment means the enqueue Result, success or failure, becomes the
                     // step's return value.
-                    if ((aaa = ((IController)md).Enqueue(batchToStart)).Err())
+                    if ((result = ((IController)controller).Enqueue(batchToStart)).Err())
                     {
-                        Logger.ERR($"Failure while starting the LC/MS action on MassLynx, the procedure returned the following result: {aaa}");
+                        Logger.ERR($"Failure while starting the LC/MS action on MassLynx, the procedure returned the following result: {result}");
                         // Id 801 matches the tail of Code "10A801". Timestamp is local time, not
                         // UTC.
-                        md.ThrowError(new ErrorDefinition()
+                        controller.ThrowError(new ErrorDefinition()
                         {
                             Id = 801,
-                            SourceSerial = md.SerialNumber,
+                            SourceSerial = controller.SerialNumber,
                             SourceKind = "MassLynx",
                             Code = "10A801",
                             Level = ErrorDefinition.ErrorLevel.B.GetEnumStringValue(),
@@ -106,12 +106,12 @@ namespace Companion.MassLynx
             {
                 // This covers a Handler that is null or any type other than ControllerZaldalor.
                 Logger.ERR("No valid handler for step [" + Type + "], this should never happen !");
-                aaa = Error.AAERROR_NOT_INITIALIZED;
+                result = Error.AAERROR_NOT_INITIALIZED;
             }
 
 
             // No real asynchronous work happens, so the returned task is already complete.
-            return await Task.FromResult(aaa);
+            return await Task.FromResult(result);
         }
 
 

@@ -571,8 +571,8 @@ public class Client : SubService, IDisposable
             {
                 // Incoming action indices are one-based and the runner's are zero-based; an
                 // ActionIndex of 3 starts runner action 2.
-                int action_index = (int)deviceExperimentPayload.Value.ActionIndex - 1;
-                if ((result = m_protocolRunner.StartAction(action_index)).Ok())
+                int actionIndex = (int)deviceExperimentPayload.Value.ActionIndex - 1;
+                if ((result = m_protocolRunner.StartAction(actionIndex)).Ok())
                 {
                     // The ACTION_RETURNED message is sent only when the runner accepted the start,
                     // and it carries that action's details.
@@ -581,7 +581,7 @@ public class Client : SubService, IDisposable
                         Type = ExperimentPayloadType.ACTION_RETURNED.GetEnumStringValue(),
                         LabDeviceId = m_client.LabDeviceID,
                         ExperimentId = m_protocolRunner.ExperimentID,
-                        Action = m_protocolRunner.GetActionDetails(action_index)
+                        Action = m_protocolRunner.GetActionDetails(actionIndex)
                     });
                 }
             }
