@@ -203,8 +203,8 @@ namespace Companion.MassLynx
             // is one that it will handle and warn the user it simple throw it in the queue.
             if (batchFile.GetExtension().TryUnpack(ref batchExtension, ref result))
             {
-                string filteredFile = string.Empty;
-                if (batchFile.Basename().TryUnpack(ref filteredFile, ref result))
+                string batchFilename = string.Empty;
+                if (batchFile.Basename().TryUnpack(ref batchFilename, ref result))
                 {
 
                     string currentFilter = string.Empty;
@@ -228,7 +228,7 @@ namespace Companion.MassLynx
                             {
                                 // Copy the source batch file into AutoLynx's queue to schedule the execution of this
                                 // batch once the latter terminates its current running job.
-                                targetFile = new((string)$"{autolynx.Path}/{queueDir}/{filteredFile}");
+                                targetFile = new($"{autolynx.Path}/{queueDir}/{batchFilename}");
 
                                 result = batchFile.Move(targetFile).Match(
                                     enqueued =>

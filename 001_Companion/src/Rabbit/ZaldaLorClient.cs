@@ -49,7 +49,7 @@ namespace Companion.Rabbit
             {
                 { "DeviceCheckUp.device_cmds", OnDeviceCheckUp },
                 { "DevicePairingCheck.pairing", OnDevicePairingCheck },
-                { "DevicePairingIndentifications.pairing", OnDevicePairingIndentification },
+                { "DevicePairingIndentifications.pairing", OnDevicePairingIdentification },
                 { "DeviceRevoke.device_cmds", OnDeviceRevoke },
                 { "DeviceLocateMe.device_cmds", OnDeviceLocateMe },
                 { "DeviceGetLogs.device_cmds", OnDeviceGetLogs }
@@ -81,14 +81,14 @@ namespace Companion.Rabbit
             m_exchangers.Clear();
             m_activeExperiment = string.Empty;
 
-            if (m_connection != null && m_connection is not null)
+            if (m_connection != null)
             {
                 Logger.DEV($"Disposing connection...");
                 m_connection.Dispose();
                 m_connection = null;
             }
 
-            if (m_channel != null && m_channel is not null)
+            if (m_channel != null)
             {
                 Logger.DEV($"Disposing channel...");
                 m_channel.Dispose();
@@ -339,10 +339,9 @@ namespace Companion.Rabbit
         // Main callback when a payload is received.
         private async Task<Result<bool>> HandlePayload(object sender, BasicDeliverEventArgs eventArguments)
         {
-            Result<bool> result = Error.AAERROR;
             string data = Encoding.UTF8.GetString(eventArguments.Body.ToArray());
 
-            var r = await JSON.Unserialize<GenericMessage>(data).Match(
+            return await JSON.Unserialize<GenericMessage>(data).Match(
 
                 async (payload) =>
                 {
@@ -381,8 +380,6 @@ namespace Companion.Rabbit
                     return Result<bool>.Err(error);
                 }
           );
-            result = r;
-            return result;
         }
 
         // Server asks for a general status of the device.
@@ -438,7 +435,7 @@ namespace Companion.Rabbit
         }
 
         // Server pairs in the device.
-        private async Task<Result> OnDevicePairingIndentification(string json)
+        private async Task<Result> OnDevicePairingIdentification(string json)
         {
             Result<ZaldaLorPairingIdentification> r = JSON.Unserialize<ZaldaLorPairingIdentification>(json);
 
