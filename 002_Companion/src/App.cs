@@ -66,32 +66,32 @@ internal class InterfaceIPC : Runnable {
     }
 
     protected override async Task Job() {
-        (Guid, string) task = (Guid.Empty, string.Empty);
+        (Guid, string) request = (Guid.Empty, string.Empty);
         Logger.INF( $"Application's GUI IPC server is now up and running" );
         while(IsKillRequired() == false) {
             // Start is called again on every pass of the loop, before each payload.
             var status = m_ipcServer.Start();
             if(status.Ok()) {
-                if(m_ipcServer.WaitNextPayload( -1 ).TryUnpack( ref task, ref status )) {
+                if(m_ipcServer.WaitNextPayload( -1 ).TryUnpack( ref request, ref status )) {
                     // Any payload not handled below is answered "err".
                     string response = "err";
-                    if(task.Item2 == "show") {
+                    if(request.Item2 == "show") {
                         // Without a handler, "show" is answered "err", so Program's client falls
                         // through to its error box.
                         if(OnShow != null) {
                             OnShow();
                             response = "ok";
                         }
-                    } else if(task.Item2.StartsWith( ApplicationRegistry.Instance.Read<string>("ApplicationFolderName").UnpackOr( "Zaldalor-Masslynx" ) )) {
-                        await SecretManager.Instance.CreateNewKeyFromDeepLink( task.Item2 );
+                    } else if(request.Item2.StartsWith( ApplicationRegistry.Instance.Read<string>("ApplicationFolderName").UnpackOr( "Zaldalor-Masslynx" ) )) {
+                        await SecretManager.Instance.CreateNewKeyFromDeepLink( request.Item2 );
                         if(OnShow != null) {
                             OnShow();
                         }
                         response = "ok";
                     } else {
-                        Logger.WRN( $"Unexpected incoming payload to the companion-webapi IPC server is going to be ignored: [{task.Item2}]" );
+                        Logger.WRN( $"Unexpected incoming payload to the companion-webapi IPC server is going to be ignored: [{request.Item2}]" );
                     }
-                    m_ipcServer.SendPayload( task.Item1, response );
+                    m_ipcServer.SendPayload( request.Item1, response );
                 } else if(IsKillRequired() == false) {
                     Logger.WRN( $"Failure while awaiting the next incoming payload, we'll retry in a while. {status}" );
                     // Pausing avoids a tight loop while the pipe keeps failing.

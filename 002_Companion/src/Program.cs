@@ -30,9 +30,9 @@ static internal class Program {
         string appName = ApplicationRegistry.Instance.Read<string>("ApplicationFolderName").UnpackOr( "Zaldalor-Masslynx" );
 
         string lockFilePath = $"{ApplicationRegistry.GetSharedFolder().Path}/gui.lock";
-        // Despite its name, this flag ends up true when this process should try the pipe handoff.
+        // This flag ends up true when this process should try the pipe handoff.
         // It is cleared only after a full UI run or after the running copy answers "ok".
-        var owns_application = true;
+        var handOffToRunningCopy = true;
         try {
             // FileShare.None makes a second open of the same file throw IOException while this
             // stream is alive, which routes later launches to the catch below.
@@ -65,7 +65,7 @@ static internal class Program {
                     }
                 }
 
-                owns_application = false;
+                handOffToRunningCopy = false;
                 Logger.DEV( "TEARDOWN" );
             }
         } catch(IOException) {
@@ -73,7 +73,7 @@ static internal class Program {
         } finally {
             lockStream?.Dispose();
         }
-        if(owns_application) {
+        if(handOffToRunningCopy) {
             try {
                 using Factory factory = new();
                 factory.RegisterImplementation<IIPCClient, NamedPipeClient>(( object[] args ) => true);
@@ -88,14 +88,14 @@ static internal class Program {
                     // Only the exact reply "ok" counts; a failed call unpacks to an empty string
                     // and keeps the fallback.
                     if(ipcClient.SendRecv( command, 250 ).GetAwaiter().GetResult().UnpackOr( string.Empty ) == "ok") {
-                        owns_application = false;
+                        handOffToRunningCopy = false;
                     }
                 }
             } catch(Exception) {
                 //We silently ignore any exception : we going to enter the failure logic below
             }
         }
-        if(owns_application) {
+        if(handOffToRunningCopy) {
             string message = $"Another instance of the application is already running on this system, only one instance at the time can be running.{Environment.NewLine}Please close the other instance before trying again.";
             if(OperatingSystem.IsWindows()) {
                 MessageBox(IntPtr.Zero, message, "Waters MassLynx Web API", 0x10);

@@ -17,7 +17,7 @@ namespace Companion
 
         // Declaring this member in such funct,on enables lazy instantiation of "SecretManager"
         private static readonly Lazy<SecretManager> m_instance = new Lazy<SecretManager>(() => new SecretManager());
-        private KeyCollections? m_tokens;
+        private KeyCollections? m_keys;
         private readonly File m_container;
         private readonly List<Action<ApiKey>> m_onCreateCallbacks;
         private readonly List<Action<ApiKey>> m_onChangeCallbacks;
@@ -26,7 +26,7 @@ namespace Companion
 
         private SecretManager()
         {
-            m_tokens = null;
+            m_keys = null;
             m_container = new File($"{ApplicationRegistry.GetSharedFolder().Path}/keys.sec");
             m_onCreateCallbacks = [];
             m_onChangeCallbacks = [];
@@ -36,7 +36,7 @@ namespace Companion
 
         private void Initialize()
         {
-            if (m_tokens is null)
+            if (m_keys is null)
             {
                 if (m_container.Exists())
                 {
@@ -48,7 +48,7 @@ namespace Companion
 
                         if (collections.Ok())
                         {
-                            m_tokens = collections.Value;
+                            m_keys = collections.Value;
                         }
                         else
                         {
@@ -62,7 +62,7 @@ namespace Companion
                 }
                 else
                 {
-                    m_tokens = new KeyCollections { Content = [] };
+                    m_keys = new KeyCollections { Content = [] };
                 }
             }
         }
@@ -76,9 +76,9 @@ namespace Companion
             Result<List<ApiKey>> ret = Error.AAERROR_NOT_INITIALIZED;
 
             Initialize();
-            if (m_tokens is not null)
+            if (m_keys is not null)
             {
-                ret = m_tokens.Content;
+                ret = m_keys.Content;
             }
 
             return ret;
@@ -91,9 +91,9 @@ namespace Companion
             Result<ApiKey> ret = Error.AAERROR_NOT_INITIALIZED;
 
             Initialize();
-            if (m_tokens is not null)
+            if (m_keys is not null)
             {
-                ApiKey? existingKey = m_tokens.Content.Find(key => key.Name == name);
+                ApiKey? existingKey = m_keys.Content.Find(key => key.Name == name);
                 if (existingKey is null)
                 {
                     var newKey = new ApiKey
@@ -105,8 +105,8 @@ namespace Companion
                         LastUsageTimestamp = "Not Yet"
                     };
 
-                    m_tokens.Content.Add(newKey);
-                    Result<_> store = m_container.EncryptDPAPI(System.Text.Encoding.UTF8.GetBytes(m_tokens.Serialize()));
+                    m_keys.Content.Add(newKey);
+                    Result<_> store = m_container.EncryptDPAPI(System.Text.Encoding.UTF8.GetBytes(m_keys.Serialize()));
                     if (store.Ok())
                     {
                         ret = newKey;
@@ -152,15 +152,15 @@ namespace Companion
                 }
 
                 Initialize();
-                if (m_tokens is not null)
+                if (m_keys is not null)
                 {
                     bool found = false;
                     int index = 0;
 
-                    while (!found && (index <= m_tokens.Content.Count || m_tokens.Content.Count == 0))
+                    while (!found && (index <= m_keys.Content.Count || m_keys.Content.Count == 0))
                     {
                         string keyName = $"ZaldaLor-{index}";
-                        ApiKey? existingKey = m_tokens.Content.Find(key => key.Name == keyName);
+                        ApiKey? existingKey = m_keys.Content.Find(key => key.Name == keyName);
 
                         if (existingKey is null)
                         {
@@ -228,13 +228,13 @@ namespace Companion
             Result<_> ret = Error.AAERROR_NOT_INITIALIZED;
 
             Initialize();
-            if (m_tokens is not null)
+            if (m_keys is not null)
             {
-                ApiKey? existingKey = m_tokens.Content.Find(key => key.Name == name);
+                ApiKey? existingKey = m_keys.Content.Find(key => key.Name == name);
 
-                if (existingKey is not null && m_tokens.Content.Remove(existingKey))
+                if (existingKey is not null && m_keys.Content.Remove(existingKey))
                 {
-                    ret = m_container.EncryptDPAPI(System.Text.Encoding.UTF8.GetBytes(m_tokens.Serialize()));
+                    ret = m_container.EncryptDPAPI(System.Text.Encoding.UTF8.GetBytes(m_keys.Serialize()));
                     if (ret.Ok())
                     {
                         Logger.INF($"Key [{name}] has been revoked by the user and will not be available anymore");
@@ -242,7 +242,7 @@ namespace Companion
                     else
                     {
                         Logger.ERR($"Failure while revoking the key and persisting this decision to the secured file: {ret}");
-                        m_tokens.Content.Add(existingKey);
+                        m_keys.Content.Add(existingKey);
                     }
                 }
             }
@@ -257,15 +257,15 @@ namespace Companion
             Result<_> ret = Error.AAERROR_NOT_INITIALIZED;
 
             Initialize();
-            if (m_tokens is not null)
+            if (m_keys is not null)
             {
-                ApiKey? existingKey = m_tokens.Content.Find((key) => key.AccessKey == accessKey && key.SecretKey == secretKey);
+                ApiKey? existingKey = m_keys.Content.Find((key) => key.AccessKey == accessKey && key.SecretKey == secretKey);
 
                 if (existingKey is not null)
                 {
                     existingKey.LastUsageTimestamp = DateTime.Now.ToString();
                     ret = Error.AAOK;
-                    m_container.EncryptDPAPI(System.Text.Encoding.UTF8.GetBytes(m_tokens.Serialize()));
+                    m_container.EncryptDPAPI(System.Text.Encoding.UTF8.GetBytes(m_keys.Serialize()));
                     m_onChangeCallbacks.ForEach(action => action.Invoke(new ApiKey
                     {
                         Name = existingKey.Name,

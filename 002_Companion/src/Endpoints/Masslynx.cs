@@ -68,32 +68,32 @@ namespace Companion.Endpoints {
                     // step is skipped, and the error is returned without starting AutoLynx.
                     if((ret = reg.Create()).Ok()) {
                         Folder share = ApplicationRegistry.GetSharedFolder();
-                        string share1, share2;
+                        string semaphoreFolder, queueFolder;
                         // With a shared folder, both the queue folder and the semaphore files
                         // point at it, with forward slashes turned into backslashes. Without one,
                         // the queue is the current folder and the semaphore files go to the drive
                         // root: QueueDir becomes ".", AbortFile "C:\abort.sem" and StatusFile
                         // "C:\sampling.sem".
                         if (share.Exists()) {
-                            share1 = share.Path.Replace('/', '\\');
-                            share2 = share1;
+                            semaphoreFolder = share.Path.Replace('/', '\\');
+                            queueFolder = semaphoreFolder;
                         } else {
-                            share1 = @"C:\";
-                            share2 = ".";
+                            semaphoreFolder = @"C:\";
+                            queueFolder = ".";
                         }
                         // Collapses each doubled backslash into one, so "C:\\Lab" becomes
                         // "C:\Lab".
-                        share1 = share1.Replace(@"\\", @"\");
-                        share2 = share2.Replace(@"\\", @"\");
+                        semaphoreFolder = semaphoreFolder.Replace(@"\\", @"\");
+                        queueFolder = queueFolder.Replace(@"\\", @"\");
                         // Expected string values; FailedDir and ProcessedDir are given as relative
                         // paths.
                         Dictionary<string, string> defaultsString = new Dictionary<string, string> {
-                            { "QueueDir", share2 ?? "" },
+                            { "QueueDir", queueFolder },
                             { "Filters", "*.csv" },
                             { "FailedDir", @".\Failed" },
                             { "ProcessedDir", @".\Processed" },
-                            { "AbortFile", share1 + "abort.sem" },
-                            { "StatusFile", share1 + "sampling.sem" }
+                            { "AbortFile", semaphoreFolder + "abort.sem" },
+                            { "StatusFile", semaphoreFolder + "sampling.sem" }
                         };
 
                         Dictionary<string, int> defaultsInteger = new Dictionary<string, int> {

@@ -125,7 +125,7 @@ namespace Companion.UI
                 {
                     // Shared inset for the Close button, the left edge of both hints and the right
                     // edge of the secret hint.
-                    float awesome = 25;
+                    float inset = 25;
 
 
                     Button doneButton = new()
@@ -134,7 +134,7 @@ namespace Companion.UI
                         Content = "Close",
                         HorizontalAlignment = HorizontalAlignment.Left,
                         VerticalContentAlignment = VerticalAlignment.Center,
-                        Margin = new Thickness(awesome, 10, 0, 10),
+                        Margin = new Thickness(inset, 10, 0, 10),
                         Width = 120,
                         MaxWidth = 120
                     };
@@ -174,7 +174,7 @@ namespace Companion.UI
                                 Classes = { "italic", "muted" },
                                 Text = "The key will still be visible afterward.",
                                 FontSize = 12,
-                                Margin = new Thickness(awesome,0,0,0)
+                                Margin = new Thickness(inset,0,0,0)
                             },
 
                             new CopiableInput("Secret key", result.Value.SecretKey, 260)
@@ -188,7 +188,7 @@ namespace Companion.UI
                                 Text = "Make sure you copy your new secret API key. You won't be able to see this token again.",
                                 FontSize = 12,
                                 TextWrapping = TextWrapping.Wrap,
-                                Margin = new Thickness(awesome,0, awesome, 0)
+                                Margin = new Thickness(inset,0, inset, 0)
                             },
 
                             new DockPanel

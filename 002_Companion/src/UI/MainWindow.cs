@@ -311,10 +311,10 @@ namespace Companion.UI
             Result<_> result;
 
             // Create the temporary dumping folder
-            DateTime dtimestamp = DateTime.Now;
+            DateTime date = DateTime.Now;
             // The yyyy-MM-dd text is also what older log paths are derived from below, by
             // replacing it inside Logger.Path.
-            string timestamp = dtimestamp.ToString("yyyy-MM-dd");
+            string timestamp = date.ToString("yyyy-MM-dd");
             FS.Folder target = new FS.Folder(ApplicationRegistry.GetSharedFolder().Path + $"/logs_{timestamp}");
             // A folder left from an earlier run on the same day is removed first; if removal
             // fails, only a warning is logged and Create still runs on the old folder.
@@ -332,47 +332,47 @@ namespace Companion.UI
             {
                 // Generating logfiles and copying them into the target folder
                 string currentLog = Logger.Path;
-                FS.File sourcef = new FS.File(currentLog);
+                FS.File sourceLog = new FS.File(currentLog);
                 // If no base name can be taken, the copy falls back to <date>_app.log.
-                FS.File targetf = new FS.File(target.Path + "/" + sourcef.Basename().UnpackOr(timestamp + "_app.log"));
-                result = sourcef.Copy(targetf);
+                FS.File targetLog = new FS.File(target.Path + "/" + sourceLog.Basename().UnpackOr(timestamp + "_app.log"));
+                result = sourceLog.Copy(targetLog);
                 if (result.Ok())
                 {
                     // Copy the 7 previous days of logfiles
-                    for (int decr = 0; decr < 7; ++decr)
+                    for (int day = 0; day < 7; ++day)
                     {
-                        // The offset is -decr - 1, so decr 0 gives yesterday and decr 6 gives
+                        // The offset is -day - 1, so day 0 gives yesterday and day 6 gives
                         // seven days ago.
-                        dtimestamp = DateTime.Now;
-                        dtimestamp = dtimestamp.AddDays(-decr - 1);
-                        string olderTimestamp = dtimestamp.ToString("yyyy-MM-dd");
+                        date = DateTime.Now;
+                        date = date.AddDays(-day - 1);
+                        string olderTimestamp = date.ToString("yyyy-MM-dd");
                         // The path for the older day only differs from today's when Logger.Path
                         // contains today's yyyy-MM-dd text.
-                        sourcef = new FS.File(currentLog.Replace(timestamp, olderTimestamp));
-                        if (sourcef.Exists())
+                        sourceLog = new FS.File(currentLog.Replace(timestamp, olderTimestamp));
+                        if (sourceLog.Exists())
                         {
                             // Apply hardcompression on the source file into the target file, no need to compress them subsequently
-                            targetf = new FS.File(target.Path + "/" + sourcef.Basename().UnpackOr(olderTimestamp + "_app.log") + ".gz");
+                            targetLog = new FS.File(target.Path + "/" + sourceLog.Basename().UnpackOr(olderTimestamp + "_app.log") + ".gz");
                             // A plain older log is written straight to .gz, so the archive step
                             // does not need to recompress it.
-                            result = sourcef.Compress(targetf, false);
+                            result = sourceLog.Compress(targetLog, false);
                             if (result.Err())
                             {
-                                Logger.ERR($"Failure in compressing the logfile [{sourcef.Path}] into [{targetf.Path}]: {result}");
+                                Logger.ERR($"Failure in compressing the logfile [{sourceLog.Path}] into [{targetLog.Path}]: {result}");
                             }
                         }
                         else
                         {
                             // When the plain file is missing, an already compressed .gz log for
                             // that day is copied unchanged.
-                            sourcef = new FS.File(currentLog.Replace(timestamp, olderTimestamp) + ".gz");
-                            if (sourcef.Exists())
+                            sourceLog = new FS.File(currentLog.Replace(timestamp, olderTimestamp) + ".gz");
+                            if (sourceLog.Exists())
                             {
-                                targetf = new FS.File(target.Path + "/" + sourcef.Basename().UnpackOr(olderTimestamp + "_app.log") + ".gz");
-                                result = sourcef.Copy(targetf);
+                                targetLog = new FS.File(target.Path + "/" + sourceLog.Basename().UnpackOr(olderTimestamp + "_app.log") + ".gz");
+                                result = sourceLog.Copy(targetLog);
                                 if (result.Err())
                                 {
-                                    Logger.ERR($"Failure in copying the logfile [{sourcef.Path}] into [{targetf.Path}]: {result}");
+                                    Logger.ERR($"Failure in copying the logfile [{sourceLog.Path}] into [{targetLog.Path}]: {result}");
                                 }
                             }
                         }
@@ -417,9 +417,9 @@ namespace Companion.UI
                 }
                 else
                 {
-                    // sourcef and targetf still refer to today's log here, because the loop has
+                    // sourceLog and targetLog still refer to today's log here, because the loop has
                     // not run.
-                    Logger.ERR($"Failure in copying the application's logfile from [{sourcef.Path}] into [{targetf.Path}]: {result}");
+                    Logger.ERR($"Failure in copying the application's logfile from [{sourceLog.Path}] into [{targetLog.Path}]: {result}");
                 }
             }
             else
@@ -457,7 +457,7 @@ namespace Companion.UI
             {
                 bool start = false;
                 // The original label is saved here so GenerateLogfilesAsync can put it back.
-                object obj = button.Content;
+                object buttonContent = button.Content;
 
                 // Critical section for the content edit of the current button
                 using (new ScopeLock(m_lockLogs))
@@ -474,7 +474,7 @@ namespace Companion.UI
                 {
                     // This call is not awaited: the handler returns at once, and the button is
                     // restored when the task completes.
-                    GenerateLogfilesAsync(button, obj);
+                    GenerateLogfilesAsync(button, buttonContent);
                 }
             }
         }
@@ -495,9 +495,9 @@ namespace Companion.UI
             // cells are looked up on the UI thread, where ShowKey adds them.
             Dispatcher.UIThread.Post(() =>
             {
-                if (m_timestamps.TryGetValue(key.Name, out var row))
+                if (m_timestamps.TryGetValue(key.Name, out var cell))
                 {
-                    row.Text = key.LastUsageTimestamp;
+                    cell.Text = key.LastUsageTimestamp;
                 }
             });
         }

@@ -91,21 +91,21 @@ namespace Companion.UI.Component
             // the column count are not added.
             for (int index = 0; index < m_columnsWidth.Length; ++index)
             {
-                Control panel;
+                Control cell;
                 if (index < columns.Length)
                 {
-                    panel = columns[index];
+                    cell = columns[index];
                 }
                 else
                 {
-                    panel = new TextBlock();
+                    cell = new TextBlock();
                 }
 
                 row.Children.Add(new Border()
                     {
                         BorderBrush = UI.Resources.LightGrey,
                         BorderThickness = new Thickness(0, 0, 0, 1),
-                        Child = panel,
+                        Child = cell,
                         VerticalAlignment = VerticalAlignment.Stretch,
                         Background = Brushes.Transparent,
                         Width = m_columnsWidth[index]
