@@ -27,7 +27,7 @@ namespace Companion.Endpoints
 
         protected static Result<string> ReadHeader(HttpContext context, string header)
         {
-            var result = (Result<string>)Error.AAERROR_NOT_FOUND;
+            Result<string> result = Error.AAERROR_NOT_FOUND;
             if (context.Request.Headers.TryGetValue(header, out var value))
             {
                 result = value.ToString();
@@ -41,7 +41,7 @@ namespace Companion.Endpoints
             var result = default(Result<_>);
             // Any failure reaches the caller as AAERROR_INVALID_PARAM, whatever the underlying
             // error was.
-            var outcome = (Result<_>)Error.AAERROR_INVALID_PARAM;
+            Result<_> outcome = Error.AAERROR_INVALID_PARAM;
 
             var access = string.Empty;
             var secret = string.Empty;
@@ -63,15 +63,14 @@ namespace Companion.Endpoints
 
         protected static Result<T> GetEndpointValue<T>(HttpContext context, string valueName) 
         {
-            var result = (Result<T>)Error.AAERROR_NOT_FOUND;
+            Result<T> result = Error.AAERROR_NOT_FOUND;
 
             object? value;
             // No conversion is made: a value held as a string is not found when asked for as int.
             if (context.Request.RouteValues.TryGetValue(valueName, out value) && 
                 value is not null && value is T)
             {
-                var typedValue = (T)value;
-                result = typedValue;
+                result = (T)value;
             }
 
             return result;

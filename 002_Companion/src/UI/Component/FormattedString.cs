@@ -92,7 +92,7 @@ namespace Companion.UI.Component
                 return;
             }
 
-            var args = (string?)null;
+            string? args = null;
             var splitIndex = tag.IndexOf('=');
             // Splits at the first '=': "color=#ff0000" gives tag "color" and args "#ff0000". An
             // '=' at index 0 is not split.
@@ -113,15 +113,15 @@ namespace Companion.UI.Component
             if (stack.Count > 0 && stack.Peek().Item1 == tag)
             {
                 var (tagName, arguments, children) = stack.Pop();
-                var tmp = currentElement;
+                var closedChildren = currentElement;
                 currentElement = children;
 
                 // A tag name not in m_tags loses its formatting but keeps its children, which are
                 // spliced flat into the parent list.
                 if (m_tags.TryGetValue(tagName, out var applier))
-                    currentElement.Add(applier(tmp, arguments));
+                    currentElement.Add(applier(closedChildren, arguments));
                 else
-                    currentElement.AddRange(tmp);
+                    currentElement.AddRange(closedChildren);
             }
         }
 
@@ -147,7 +147,7 @@ namespace Companion.UI.Component
 
             // brush stays null when no argument is given, when the hex value fails to parse, or
             // when the name is not in the palette. In those cases it is assigned as is.
-            var brush = (SolidColorBrush?)null;
+            SolidColorBrush? brush = null;
             if (arguments is not null )
             {
                 if (arguments.StartsWith('#'))
