@@ -65,13 +65,13 @@ namespace               Harmony.Application
             // The entry assembly's name becomes the per-application folder name; when that
             // assembly or its name is null, the fixed fallback name is used.
             Assembly? executable                = Assembly.GetEntryAssembly();
-            string yamlFilename                 = "unknown.app";
+            string applicationName              = "unknown.app";
             if (executable != null)
             {
                 var assembly                        = executable.GetName();
                 if (assembly != null && assembly.Name != null)
                 {
-                    yamlFilename                    = $"{assembly.Name!}";
+                    applicationName                 = $"{assembly.Name!}";
                 }
             }
 
@@ -82,7 +82,7 @@ namespace               Harmony.Application
                 // For an entry assembly named Tool, the settings file ends up under the
                 // program-data folder as Tool/appsettings.json.
                 cacheFolder                     = new Folder(Folder.PROGRAM_DATA.Path + "/" +
-                                                            yamlFilename + "/");
+                                                            applicationName + "/");
             }
 
             // We load the configuration file

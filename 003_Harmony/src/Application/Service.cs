@@ -112,34 +112,34 @@ namespace Harmony.Application
                         {
                             // Started before the subservices so the main Update and theirs run
                             // together; it is awaited only after they all finish.
-                            Task<Result<_>> MainUpdate = Update();
+                            Task<Result<_>> mainUpdate = Update();
 
                             if (m_subservices.Count > 0)
                             {
-                                List<Task<Result<_>>> raws = new List<Task<Result<_>>>();
+                                List<Task<Result<_>>> subserviceUpdates = new List<Task<Result<_>>>();
                                 // The lock covers only starting the tasks, not awaiting them, so
                                 // RegisterSubService is not blocked for the whole iteration.
                                 using (new ScopeLock(m_lock))
                                 {
                                     foreach (var service in m_subservices)
                                     {
-                                        raws.Add(service.Update());
+                                        subserviceUpdates.Add(service.Update());
                                     }
                                 }
 
-                                var subservices_results = await Task.WhenAll(raws);
+                                var subserviceResults = await Task.WhenAll(subserviceUpdates);
                                 // Each failed result is only logged; the failing subservice stays
                                 // registered and is updated again on the next iteration.
-                                for (int i = 0; i < subservices_results.Length; ++i)
+                                for (int i = 0; i < subserviceResults.Length; ++i)
                                 {
-                                    if (subservices_results[i].Err())
+                                    if (subserviceResults[i].Err())
                                     {
-                                        Logger.WRN($"Failure during the update loop of the subsistems, the procedure returned the following result: {subservices_results[i].Error}");
+                                        Logger.WRN($"Failure during the update loop of the subsistems, the procedure returned the following result: {subserviceResults[i].Error}");
                                     }
                                 }
                             }
 
-                            result = await MainUpdate;
+                            result = await mainUpdate;
                             if (result.Err())
                             {
                                 Logger.WRN($"Failure during the Update of the application, the procedure returned the following result: {result}");

@@ -209,40 +209,40 @@ public class DynamicConverter<T> : JsonConverter<T> where T : JSON
         var properties = type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
         foreach (var property in properties)
         {
-            var property_type = property.PropertyType;
-            if (property_type.IsGenericType && (property_type.GetGenericTypeDefinition() == typeof(List<>)))
+            var propertyType = property.PropertyType;
+            if (propertyType.IsGenericType && (propertyType.GetGenericTypeDefinition() == typeof(List<>)))
             {
-                var element_type = property_type.GetGenericArguments()[0];
-                if (element_type.GetCustomAttribute<JSONSubtype>() != null ||
-                    element_type.GetCustomAttribute<UseDynamicConversion>() != null)
+                var elementType = propertyType.GetGenericArguments()[0];
+                if (elementType.GetCustomAttribute<JSONSubtype>() != null ||
+                    elementType.GetCustomAttribute<UseDynamicConversion>() != null)
                 {
-                    if (Activator.CreateInstance(typeof(DynamicConverter<>).MakeGenericType(element_type)) is JsonConverter converter && 
+                    if (Activator.CreateInstance(typeof(DynamicConverter<>).MakeGenericType(elementType)) is JsonConverter converter && 
                         !options.Converters.Any(contained => contained.GetType() == converter.GetType()))
                     {
                         options.Converters.Add(converter);
                     }
                 }
             }
-            else if (property_type.IsArray)
+            else if (propertyType.IsArray)
             {
-                var element_type = property_type.GetElementType();
-                if (element_type != null &&
-                    (element_type.GetCustomAttribute<JSONSubtype>() != null ||
-                     element_type.GetCustomAttribute<UseDynamicConversion>() != null))
+                var elementType = propertyType.GetElementType();
+                if (elementType != null &&
+                    (elementType.GetCustomAttribute<JSONSubtype>() != null ||
+                     elementType.GetCustomAttribute<UseDynamicConversion>() != null))
                 {
-                    if (Activator.CreateInstance(typeof(DynamicConverter<>).MakeGenericType(element_type)) is JsonConverter converter &&
+                    if (Activator.CreateInstance(typeof(DynamicConverter<>).MakeGenericType(elementType)) is JsonConverter converter &&
                         !options.Converters.Any(contained => contained.GetType() == converter.GetType()))
                     {
                         options.Converters.Add(converter);
                     }
                 }
             }
-            else if (property_type.IsClass && (property_type != typeof(string)))
+            else if (propertyType.IsClass && (propertyType != typeof(string)))
             {
-                if (property_type.GetCustomAttribute<JSONSubtype>() != null ||
-                    property_type.GetCustomAttribute<UseDynamicConversion>() != null)
+                if (propertyType.GetCustomAttribute<JSONSubtype>() != null ||
+                    propertyType.GetCustomAttribute<UseDynamicConversion>() != null)
                 {
-                    if (Activator.CreateInstance(typeof(DynamicConverter<>).MakeGenericType(property_type)) is JsonConverter converter &&
+                    if (Activator.CreateInstance(typeof(DynamicConverter<>).MakeGenericType(propertyType)) is JsonConverter converter &&
                         !options.Converters.Any(contained => contained.GetType() == converter.GetType()))
                     {
                         options.Converters.Add(converter);
@@ -250,7 +250,7 @@ public class DynamicConverter<T> : JsonConverter<T> where T : JSON
                 }
                 // Recurses into class properties whether they are marked or not, but never into
                 // list or array element types.
-                ApplyNestedConverters(property_type, options, walked);
+                ApplyNestedConverters(propertyType, options, walked);
             }
         }
     }

@@ -63,11 +63,11 @@ public sealed class BusySleep: IDisposable {
         long sleepMs = m_timeout - m_timer.ElapsedTimeMs;
         if (sleepMs > 0) {
             // Thread.Sleep takes an int, so the wait is capped at int.MaxValue ms.
-            int safe = int.MaxValue;
-            if (sleepMs < safe) {
-                safe = (int) sleepMs;
+            int cappedSleepMs = int.MaxValue;
+            if (sleepMs < cappedSleepMs) {
+                cappedSleepMs = (int) sleepMs;
             }
-            Timer.Sleep(safe);
+            Timer.Sleep(cappedSleepMs);
         }
     }
     

@@ -681,20 +681,20 @@ namespace Harmony.Network
 
                 do
                 {
-                    int associated_timeout; 
+                    int remainingTimeout; 
                     
                     if(timeout == -1)
                     {
-                        associated_timeout = -1;
+                        remainingTimeout = -1;
                     }
                     else
                     {
-                        associated_timeout = timeout - (int)m_clockwatch.ElapsedTimeMs;
+                        remainingTimeout = timeout - (int)m_clockwatch.ElapsedTimeMs;
 
                         // A negative remainder ends the loop without another read, and closes the
                         // pipe so the rest of the reply is not taken for the next one. A remainder
                         // of 0 still starts a read, but the delay finishes at once.
-                        if (associated_timeout < 0) { timedOut = true; m_client.Close(); }
+                        if (remainingTimeout < 0) { timedOut = true; m_client.Close(); }
                     }
 
                     if(timedOut == false)
@@ -705,7 +705,7 @@ namespace Harmony.Network
 
                             // Task.Delay(-1) never completes, so an unlimited timeout leaves the
                             // outcome to the read alone.
-                            Task delayTask = Task.Delay(associated_timeout);
+                            Task delayTask = Task.Delay(remainingTimeout);
 
                             if(await Task.WhenAny(readTask, delayTask).ConfigureAwait(false) == readTask)
                             {
